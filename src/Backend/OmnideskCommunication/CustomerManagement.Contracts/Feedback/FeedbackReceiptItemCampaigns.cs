@@ -1,0 +1,9 @@
+namespace PublisherBackend.CustomerManagement.Feedback.Legacy
+{
+    public class FeedbackReceiptItemCampaigns
+    {
+        public int Index { get; set; }
+
+        public List<string> CampaignCodes { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace PublisherBackend.CustomerManagement.SberId.Exceptions
+{
+    public class SberIdNotFoundException : Exception
+    {
+    }
+}

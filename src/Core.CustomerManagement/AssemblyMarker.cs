@@ -1,0 +1,3 @@
+namespace PublisherBackend.CustomerManagement;
+
+public sealed class AssemblyMarker;

@@ -1,0 +1,5 @@
+namespace PublisherBackend.CustomerManagement.Feedback.GetSectionsFromSubmission;
+
+public sealed class SectionsStructureInvalidException : Exception
+{
+}

@@ -1,0 +1,19 @@
+using Newtonsoft.Json.Linq;
+using PublisherBackend.CustomerManagement.FeedbackConfiguration.Validators;
+
+namespace PublisherBackend.CustomerManagement.FeedbackConfiguration.Validators.DefValidators;
+
+public sealed class SelectReceiptToInputNodeValidator : INodePropertyValidator
+{
+    private readonly INodePropertyValidator _inputNodeValidator;
+
+    public SelectReceiptToInputNodeValidator(JObject def)
+    {
+        _inputNodeValidator = new InputNodeValidator(def);
+    }
+
+    public void Validate()
+    {
+        _inputNodeValidator.Validate();
+    }
+}

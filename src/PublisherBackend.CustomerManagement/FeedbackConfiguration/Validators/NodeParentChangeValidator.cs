@@ -1,0 +1,22 @@
+using FluentValidation;
+using FluentValidation.Results;
+using PublisherBackend.Storage.Models;
+
+namespace PublisherBackend.CustomerManagement.FeedbackConfiguration.Validators;
+
+public sealed class NodeParentChangeValidator
+{
+    public void Validate(CustomerFeedbackNode node, Guid? updatedParentId)
+    {
+        if (node.ParentId == updatedParentId)
+        {
+            return;
+        }
+
+        var firstOrDefault = node.Children.FirstOrDefault(c => c.Id == updatedParentId);
+        if (firstOrDefault != null)
+        {
+            throw new ValidationException(new[] { new ValidationFailure("@", "Child element cannot be parent") });
+        }
+    }
+}

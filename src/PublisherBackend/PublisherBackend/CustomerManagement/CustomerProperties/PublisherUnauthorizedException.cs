@@ -1,0 +1,7 @@
+using System;
+
+namespace PublisherBackend.CustomerManagement.CustomerProperties;
+
+public class PublisherUnauthorizedException : Exception
+{
+}

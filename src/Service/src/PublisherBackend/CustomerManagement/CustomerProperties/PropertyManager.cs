@@ -1,0 +1,57 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Core.CustomerProperties.Storage;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using PublisherBackend.CustomerManagement.CustomerProperties.Requests;
+using PublisherBackend.Storage;
+using Core.CustomerProperties;
+
+namespace PublisherBackend.CustomerManagement.CustomerProperties;
+
+public class PropertyManager : IPropertyManager
+{
+    private readonly PublisherBackendDbContext _dbContext;
+    private readonly IPlatformCustomerPropertiesSender _platformRetriever;
+    private readonly ICustomerPropertyIdProvider _idProvider;
+
+    // ReSharper disable once ConvertToPrimaryConstructor
+    public PropertyManager(
+        PublisherBackendDbContext dbContext,
+        IPlatformCustomerPropertiesSender platformRetriever,
+        ICustomerPropertyIdProvider idProvider)
+    {
+        _dbContext = dbContext;
+        _platformRetriever = platformRetriever;
+        _idProvider = idProvider;
+    }
+    
+    public async Task CreateOrUpdate(CreateRequest request, Guid publisherId, CancellationToken ct = default)
+    {
+        await _platformRetriever.CreateOrUpdate(publisherId, request.CustomerId, request.Key);
+        var id = _idProvider.Get(publisherId, request.CustomerId, request.Key);
+        
+        var exists = await _dbContext
+            .CustomersProperties
+            .AnyAsync(x => x.Id == id && x.PublisherId == publisherId, ct);
+
+        if (exists)
+        {
+            return;
+        }
+
+        await _dbContext.CustomersProperties.AddAsync(new StoredCustomerProperty
+        {
+            Id = id,
+            PublisherId = publisherId,
+            CustomerId = request.CustomerId,
+            Key = request.Key,
+            CreatedAt = DateTime.UtcNow,
+            UpdatedAt = DateTime.UtcNow,
+            Value = request.Value
+        }, ct);
+        
+        await _dbContext.SaveChangesAsync(ct);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Immutable;
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Tag.Management.CustomerTag.Create;
+
+public sealed record Command(
+        long PublisherId,
+        string CustomerId,
+        ImmutableList<Guid> TagIds,
+        string CreatedBy)
+    : IRequest;

@@ -1,0 +1,6 @@
+namespace PublisherBackend.CustomerManagement.ExternalMapping;
+
+public interface IExternalMapper
+{
+    Guid? MapExternalPlatformToPublisher(string externalPlatformId);
+}

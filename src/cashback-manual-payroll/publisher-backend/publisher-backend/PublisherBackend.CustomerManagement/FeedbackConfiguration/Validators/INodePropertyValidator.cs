@@ -1,0 +1,6 @@
+namespace PublisherBackend.CustomerManagement.FeedbackConfiguration.Validators;
+
+public interface INodePropertyValidator
+{
+    void Validate();
+}

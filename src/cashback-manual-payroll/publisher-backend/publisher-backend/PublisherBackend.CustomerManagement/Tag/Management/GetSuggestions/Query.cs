@@ -1,0 +1,12 @@
+using Core.Contracts;
+using MediatR;
+using System.Linq.Expressions;
+
+namespace PublisherBackend.CustomerManagement.Tag.Management.GetSuggestions;
+
+public class Query : IRequest<PageableReadOnlyCollection<IdName>>, IPageableRequest
+{
+    uint IPageableRequest.MinPageCount => 1;
+    uint IPageableRequest.MaxPageCount => 100;
+    uint IPageableRequest.DefaultPageCount => 30;
+}
