@@ -66,7 +66,7 @@ public class CustomerRegistrationManager : ICustomerRegistrationManager
     }
     private static readonly Counter FailedRegistrationCall = Metrics.CreateCounter("bl_publisher_customer_management_failed_registration", "Has failed registration.", labelNames:new[] {"publisher_id"});
 
-    public async Task RegisterAsync(RegistrationRequest request)
+    public async Task TryRegisterCustomer(RegistrationRequest request)
     {
 
         Check.NotNullOrWhiteSpace(request.CustomerId, nameof(request.CustomerId));

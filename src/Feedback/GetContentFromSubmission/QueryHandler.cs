@@ -17,7 +17,8 @@ public sealed class QueryHandler : IRequestHandler<Query, SubmissionContent>
         CustomerFeedbackNodeType.MaskInput,
         CustomerFeedbackNodeType.PhoneNumberInput,
         CustomerFeedbackNodeType.LaborInspectorate,
-        CustomerFeedbackNodeType.NumberInput
+        CustomerFeedbackNodeType.NumberInput,
+        CustomerFeedbackNodeType.InputEmail
     ];
     
     public async Task<SubmissionContent> Handle(Query request, CancellationToken cancellationToken)
@@ -104,7 +105,7 @@ public sealed class QueryHandler : IRequestHandler<Query, SubmissionContent>
                 var httpFileByteArray = fileMemoryStream.ToArray();
                 attachments.Add(new SubmissionContent.Attachment(
                     FileName: fieldName + "_" + httpFile.FileName, 
-                    ContentType: httpFile.ContentType, 
+                    MimeType: httpFile.ContentType, 
                     Content: httpFileByteArray));
             }
         }

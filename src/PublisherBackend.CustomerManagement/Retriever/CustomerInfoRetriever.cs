@@ -11,7 +11,7 @@ using PublisherBackend.CustomerCommunications.Contracts.Get;
 using PublisherBackend.CustomerManagement.Contracts.Info;
 using PublisherBackend.CustomerManagement.CustomerCards;
 using PublisherBackend.CustomerManagement.CustomerProperties;
-using PublisherBackend.CustomerManagement.Tag;
+using PublisherBackend.CustomerManagement.Contracts.Tag;
 using PublisherBackend.CustomerPayrollPolicies;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus;
@@ -127,7 +127,7 @@ public class CustomerInfoRetriever : ICustomerInfoRetriever
                 isEmailVerified = customerModel.IsEmailVerified;
         }
 
-        var result = new global::PublisherBackend.CustomerManagement.Contracts.Info.CustomerInfo
+        var result = new CustomerInfo
         {
             CustomerId = customerId,
             BrandlinkId = customerModel.BrandlinkId,

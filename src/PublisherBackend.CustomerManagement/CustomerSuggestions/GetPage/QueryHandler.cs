@@ -3,12 +3,12 @@ using Core.Contracts;
 using Core.Exceptions;
 using Core.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
-using PublisherBackend.CustomerManagement.Contracts.CustomerSuggestions.GetPage;
+using MediatR;
 using PublisherBackend.Storage;
 
 namespace PublisherBackend.CustomerManagement.CustomerSuggestions.GetPage;
 
-public class QueryHandler
+public class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<IdName<string>?>>
 {
     private readonly PublisherBackendDbContext _dbContext;
 

@@ -11,6 +11,7 @@ public class GetCustomersPageRequest : IPagingOptions, IQueryableSortOptions<Cus
     public uint MaxPageCount { get; } = 100;
     public uint DefaultPageCount { get; } = 10;
     public uint? PageCount { get; set; }
+    public bool NeedsTotalCount { get; set; }
     public string BalanceCurrency { get; set; }
     public string Id { get; set; }
     public string TotalCashbackCurrency { get; set; }

@@ -10,7 +10,7 @@ using PublisherBackend.CustomerManagement.Contracts.Tag.Management;
 
 namespace PublisherBackend.CustomerManagement.Tag.Management.GetPage;
 
-public sealed class QueryHandler(PublisherBackendDbContext dbContext)
+public sealed class QueryHandler(PublisherBackendDbContext dbContext) : MediatR.IRequestHandler<Query, PageableReadOnlyCollection<Contracts.Tag.Management.Tag>>
 {
     public async Task<PageableReadOnlyCollection<Contracts.Tag.Management.Tag>> Handle(
         Query request,

@@ -9,7 +9,7 @@ using PublisherBackend.Storage;
 namespace PublisherBackend.CustomerManagement.Tag.Management.GetSuggestions;
 
 public sealed class QueryHandler(
-    PublisherBackendDbContext dbContext)
+    PublisherBackendDbContext dbContext) : MediatR.IRequestHandler<Query, PageableReadOnlyCollection<IdName>>
 {
     public async Task<PageableReadOnlyCollection<IdName>> Handle(
         Query request,

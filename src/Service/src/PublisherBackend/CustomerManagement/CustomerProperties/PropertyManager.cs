@@ -54,4 +54,14 @@ public class PropertyManager : IPropertyManager
         
         await _dbContext.SaveChangesAsync(ct);
     }
+
+    public async Task<IReadOnlyCollection<CustomerPropertiesDto>> GetAll(string customerId, Guid publisherId, CancellationToken ct = default)
+    {
+        return await _dbContext.CustomersProperties
+            .AsNoTracking()
+            .Where(x => x.CustomerId == customerId && x.PublisherId == publisherId)
+            .OrderBy(x => x.CreatedAt)
+            .Select(x => new CustomerPropertiesDto { Key = x.Key, Value = x.Value, CreatedAt = x.CreatedAt })
+            .ToListAsync(ct);
+    }
 }

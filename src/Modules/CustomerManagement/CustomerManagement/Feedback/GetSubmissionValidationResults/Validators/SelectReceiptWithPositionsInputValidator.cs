@@ -17,7 +17,7 @@ public sealed class SelectReceiptWithPositionsInputValidator : AbstractValidator
                     {
                         try
                         {
-                            _ = JsonConvert.DeserializeObject<ReceiptIdWithPositions>(v);
+                            JsonConvert.DeserializeObject<ReceiptIdWithPositions>(v);
                         }
                         catch (Exception)
                         {

@@ -1,4 +1,5 @@
 using FluentValidation;
+using FluentValidation.Results;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.CustomerManagement.Contracts.Tag.Management;
@@ -48,7 +49,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Contracts.Tag.Mana
         {
             Id = Guid.NewGuid(),
             PublisherId = request.PublisherId,
-            Name = request.Name.Trim(),
+            Name = normalizedTagName,
             Description = request.Description?.Trim(),
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow,

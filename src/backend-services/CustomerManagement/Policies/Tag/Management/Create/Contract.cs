@@ -4,7 +4,7 @@ using PublisherBackend.CustomerManagement.Contracts.Tag.Management;
 namespace PublisherBackend.CustomerManagement.Tag.Management.Create;
 
 public sealed record Command(
-        long PublisherId,
+        Guid PublisherId,
         string Name,
         string? Description,
         string CreatedBy)

@@ -4,7 +4,7 @@ using MediatR;
 namespace PublisherBackend.CustomerManagement.Tag.Management.CustomerTag.Create;
 
 public sealed record Command(
-        long PublisherId,
+        Guid PublisherId,
         string CustomerId,
         ImmutableList<Guid> TagIds,
         string CreatedBy)

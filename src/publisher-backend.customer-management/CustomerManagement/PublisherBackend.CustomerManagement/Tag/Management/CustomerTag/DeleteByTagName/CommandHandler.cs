@@ -17,7 +17,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
     protected override async Task Handle(Command request, CancellationToken cancellationToken)
     {
-        var tags = await _mediator.Send(new GetListByName.Query(request.PublisherId, request.TagNames), cancellationToken);
+        var tags = await _mediator.Send(new Contracts.Tag.Management.GetListByName.Query(request.PublisherId, request.TagNames), cancellationToken);
         await _mediator.Send(new Delete.Command(request.PublisherId, request.CustomerId, tags.Select(x => x.Id).ToImmutableList(),
             request.DeletedBy), cancellationToken);
     }

@@ -1,0 +1,6 @@
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Contracts.Tag.Management.CustomerTag.CreateByTagName;
+
+public sealed record Command(Guid PublisherId, string CustomerId, IReadOnlyCollection<string> TagNames, string CreatedBy)
+    : IRequest;

@@ -1,0 +1,5 @@
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.FeedbackConfiguration.DeleteNode;
+
+public sealed record Command(Guid Id) : IRequest;

@@ -1,0 +1,6 @@
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Feedback.GetContentFromSubmission;
+
+public sealed record Query(IReadOnlyCollection<FeedbackNodeWithValues> Sections, IReadOnlyCollection<FeedbackNodeWithValues> Values)
+    : IRequest<SubmissionContent>;

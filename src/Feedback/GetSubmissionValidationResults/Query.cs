@@ -1,0 +1,6 @@
+using FluentValidation.Results;
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Feedback.GetSubmissionValidationResults;
+
+public sealed record Query(IReadOnlyCollection<FeedbackNodeWithValues> Values) : IRequest<IReadOnlyCollection<ValidationFailure>>;

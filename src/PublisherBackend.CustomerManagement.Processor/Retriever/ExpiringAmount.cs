@@ -1,0 +1,3 @@
+namespace PublisherBackend.CustomerManagement.Retriever;
+
+public sealed record ExpiringAmount(long Amount, DateTime ExpiresAt);

@@ -1,0 +1,6 @@
+using System.Collections.Immutable;
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Tag.Management.CustomerTag.Delete;
+
+public sealed record Command(Guid PublisherId, string CustomerId, ImmutableList<Guid> TagIds, string DeletedBy) : IRequest;

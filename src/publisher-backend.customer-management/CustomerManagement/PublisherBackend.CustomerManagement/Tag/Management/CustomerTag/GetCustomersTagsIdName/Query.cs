@@ -1,0 +1,6 @@
+using Core.Contracts;
+using MediatR;
+
+namespace PublisherBackend.CustomerManagement.Tag.Management.CustomerTag.GetCustomersTagsIdName;
+
+public sealed record Query(Guid PublisherId, string[] CustomerIds) : IRequest<Dictionary<string, List<IdName>>>;

@@ -1,0 +1,1 @@
+namespace Stubs; public static class StubsMarker { }
