@@ -3,6 +3,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using PublisherBackend.CustomerManagement.Contracts.Info;
 using PublisherBackend.CustomerManagement.ExternalMapping;
 using PublisherBackend.CustomerManagement.Feedback;
 using PublisherBackend.CustomerManagement.Feedback.GetSubmissionValidationResults.Validators;
@@ -34,6 +35,7 @@ public static class CustomerManagementServiceCollectionExtensions
         foreach (var (contract, type) in bindings)
             services.AddScoped(contract, type);
         services.Configure<ExternalMappingOptions>(configuration.GetSection(nameof(ExternalMappingOptions)));
+        services.Configure<CommunicationChannelsVerificationConfig>(configuration.GetSection(nameof(CommunicationChannelsVerificationConfig)));
         services.Configure<FeedbackRequestPropertyOptions>(configuration.GetSection(nameof(FeedbackRequestPropertyOptions)));
         return services;
     }

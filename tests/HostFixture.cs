@@ -11,9 +11,26 @@ public sealed class HostFixture : WebApplicationFactory<Program>
 {
     private readonly string _database = "customer_management_test_" + Guid.NewGuid().ToString("N");
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+    // The stand-in server on a free port, and a copy of the host's config hub file that points at it.
+    public int StubPort { get; } = FreePort();
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        var configHub = Path.Combine(Path.GetTempPath(), _database + ".json");
+        File.WriteAllText(configHub, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "confighub.json"))
+            .Replace("127.0.0.1:5081", $"127.0.0.1:{StubPort}"));
         builder.UseSetting("ConnectionStrings:PublisherBackend",
-            $"Host=127.0.0.1;Database={_database};Username=postgres;Password=postgres");
+                $"Host=127.0.0.1;Database={_database};Username=postgres;Password=postgres")
+            .UseSetting("ConfigHub:FilePath", configHub)
+            .UseSetting("Stubs:ServerPort", StubPort.ToString());
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
 
     public async Task<T> Send<T>(IRequest<T> request)
     {
