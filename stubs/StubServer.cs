@@ -25,6 +25,9 @@ public static class StubServer
     // What arrived: "METHOD /path?query" and the body.
     public static ConcurrentQueue<StubRecord> Received { get; } = new();
 
+    // More SberID user-info fields (email, phone_number, given_name, family_name) by code, as a test sets them.
+    public static ConcurrentDictionary<string, JObject> UserInfo { get; } = new();
+
     // Starts the server once per process.
     public static async Task StartAsync(IConfiguration configuration)
     {
@@ -63,7 +66,7 @@ public static class StubServer
             }).DisableAntiforgery();
             app.MapGet("/sberbankid/v2.1/userinfo", (HttpRequest request) =>
                 CodesByAccessToken.TryGetValue(request.Headers.Authorization.ToString().Replace("Bearer ", ""), out var code)
-                    ? Results.Json(new { sub = code })
+                    ? Results.Text(new JObject(UserInfo.GetValueOrDefault(code) ?? new JObject()) { ["sub"] = code }.ToString(), "application/json")
                     : Results.Unauthorized());
             await app.StartAsync();
             _app = app;
