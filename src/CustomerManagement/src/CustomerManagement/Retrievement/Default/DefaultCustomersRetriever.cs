@@ -10,6 +10,7 @@ using PublisherBackend.Storage.Models.CustomerProperties.Tags;
 using Core.Contracts;
 using Core.Antifraud;
 using Core.Storage.EntityFrameworkCore;
+using Core.Contracts.Http;
 using Core.Serialization;
 using PublisherBackend.CustomerManagement.CustomerCards.Models;
 using PublisherBackend.CustomerManagement.CustomerCards.EntityFrameworkCore.Queries;
@@ -51,23 +52,25 @@ public class DefaultCustomersRetriever : IDefaultCustomersRetriever
     {
         await _getCustomersPageRequestValidator.ValidateAndThrowAsync(request);
 
-        var customers = _dbContext.CustomerRegistrations
+        var totalCashbackSort = request.SortBy == CustomerSortOptions.TotalCashback;
+        var customers = (totalCashbackSort ? _dbContext.CustomerRegistrations.OrderByTotalCashback(request.TotalCashbackCurrency, request.SortDirection ?? SortOptionsDirection.Desc) : _dbContext.CustomerRegistrations)
+            .Include(x => x.MarketplacesEmails)
             .NotDeleted()
             .Where(x => x.PublisherId == publisherId)
             .Where(x => request.Id == null || x.CustomerId == request.Id);
 
         var totalCount = request.NeedsTotalCount ? await customers.CountAsync() : 0;
-        var registrations = await customers
-                .SortQueryable(request)
-                .ApplyPaging(request)
+        var pageIds = totalCashbackSort ? await customers.ApplyPaging(request).Select(x => x.Id).ToListAsync() : null;
+        var registrations = await (totalCashbackSort ? customers.Where(x => pageIds.Contains(x.Id)) : customers.SortQueryable(request).ApplyPaging(request))
                 .ToArrayAsync();
+        if (totalCashbackSort) registrations = registrations.OrderBy(x => pageIds.IndexOf(x.Id)).ToArray();
         var customerIds = registrations
                 .Select(x => x.CustomerId)
                 .ToArray();
 
         var lastScans = (await _dbContext.CustomerScans
                 .NotDeleted()
-                .Where(x => customerIds.Contains(x.CustomerId))
+                .Where(x => x.PublisherId == publisherId && customerIds.Contains(x.CustomerId))
                 .Select(x => new { x.CustomerId, x.CreatedAt })
                 .ToArrayAsync())
             .GroupBy(o => o.CustomerId)
@@ -75,7 +78,7 @@ public class DefaultCustomersRetriever : IDefaultCustomersRetriever
             .ToDictionary(o => o.Key, o => o.Value);
 
         var balanceCustomerIds = await customers.Select(x => x.CustomerId).ToArrayAsync();
-        var balances = await _dbContext.CustomerBalances.Where(x => balanceCustomerIds.Contains(x.CustomerId))
+        var balances = await _dbContext.CustomerBalances.Where(x => x.PublisherId == publisherId && balanceCustomerIds.Contains(x.CustomerId))
             .NotDeleted()
             .ToListAsync();
         
@@ -131,7 +134,7 @@ public class DefaultCustomersRetriever : IDefaultCustomersRetriever
                 CreatedAt = o.CreatedAt,
                 LastScannedAt = lastScans.ContainsKey(o.CustomerId) ? lastScans[o.CustomerId] : null,
                 Balance = balances.Where(x => x.CustomerId == o.CustomerId).ToDictionary(x => x.Currency, x => x.Value),
-                Cards = cards,
+                Cards = cards[o.CustomerId].ToArray(),
                 FraudReports = fraudReports.Where(x => x.Key == o.CustomerId).Select(x => x.Value).ToArray(),
                 MarketplaceEmails = o.MarketplacesEmails
                     ?.OrderBy(x => x.CreatedAt)

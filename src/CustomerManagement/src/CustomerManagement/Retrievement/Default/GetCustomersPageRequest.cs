@@ -23,7 +23,7 @@ public class GetCustomersPageRequest : IPagingOptions, IQueryableSortOptions<Cus
         return SortBy switch
         {
             CustomerSortOptions.CreatedAt => source.OrderByWithOrderDirection(o => o.CreatedAt, SortDirection ?? SortOptionsDirection.Desc),
-            CustomerSortOptions.UpdatedAt => source.OrderByWithOrderDirection(o => o.CreatedAt, SortDirection ?? SortOptionsDirection.Desc),
+            CustomerSortOptions.UpdatedAt => source.OrderByWithOrderDirection(o => o.UpdatedAt, SortDirection ?? SortOptionsDirection.Desc),
             CustomerSortOptions.TotalCashback => throw new ArgumentException(),
             _ => source.OrderByWithOrderDirection(o => o.CreatedAt, SortDirection ?? SortOptionsDirection.Desc)
         };

@@ -12,10 +12,10 @@ public enum CustomerCardStatus
 }
 
 public sealed record GetCustomerCardsWithPublisherQuery(string[] CustomerIds, Guid PublisherId, CustomerCardStatus Status)
-    : IRequest<IReadOnlyCollection<CardDto>>;
+    : IRequest<ILookup<string, CardDto>>;
 
 public sealed class GetCustomerCardsWithPublisherQueryHandler
-    : IRequestHandler<GetCustomerCardsWithPublisherQuery, IReadOnlyCollection<CardDto>>
+    : IRequestHandler<GetCustomerCardsWithPublisherQuery, ILookup<string, CardDto>>
 {
     private readonly PublisherBackendDbContext _dbContext;
     private readonly IMapper _mapper;
@@ -27,7 +27,7 @@ public sealed class GetCustomerCardsWithPublisherQueryHandler
     }
 
     // The module never deactivates a card: every stored card is active.
-    public async Task<IReadOnlyCollection<CardDto>> Handle(GetCustomerCardsWithPublisherQuery request, CancellationToken ct)
+    public async Task<ILookup<string, CardDto>> Handle(GetCustomerCardsWithPublisherQuery request, CancellationToken ct)
     {
         var cards = await _dbContext.CustomerCards
             .AsNoTracking()
@@ -35,6 +35,6 @@ public sealed class GetCustomerCardsWithPublisherQueryHandler
             .OrderByDescending(x => x.UpdatedAt)
             .ToListAsync(ct);
 
-        return cards.Select(x => _mapper.Map<CardDto>(x)).ToList();
+        return cards.ToLookup(x => x.CustomerId, x => _mapper.Map<CardDto>(x));
     }
 }
