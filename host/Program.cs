@@ -8,15 +8,16 @@ using Newtonsoft.Json.Linq;
 using Core.Exceptions;
 using PublisherBackend.CustomerManagement;
 using PublisherBackend.CustomerManagement.Feedback.ProcessSubmission;
+using PublisherBackend.CustomerManagement.SberId.Exceptions;
 using PublisherBackend.Storage;
 using Stubs;
 
 var builder = WebApplication.CreateBuilder(args);
-foreach (var key in new[] { "ConfigHub:FilePath", "Stubs:AssetsPath", "sberIdCertificatePath" })
+foreach (var key in new[] { "ConfigHub:FilePath", "Stubs:AssetsPath", "Stubs:DataPath", "sberIdCertificatePath" })
     builder.Configuration[key] = Path.Combine(builder.Environment.ContentRootPath, builder.Configuration[key]!);
 builder.Services.AddCustomerManagement(builder.Configuration).AddStubs(builder.Configuration);
 var app = builder.Build();
-await StubServer.StartAsync(app.Configuration);
+await StubServer.StartAsync(app.Configuration, app.Logger);
 using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<PublisherBackendDbContext>().Database.EnsureCreated();
 
@@ -33,7 +34,10 @@ app.Use(async (context, next) =>
         {
             ValidationException v => (400, (object)v.Errors.Select(f => new { f.PropertyName, f.ErrorMessage })),
             NotValidException v => (400, v.Errors.Select(f => new { f.PropertyName, f.ErrorMessage })),
-            NotFoundException => (404, new { e.Message }),
+            NotFoundException or SberIdNotFoundException => (404, new { e.Message }),
+            SberIdBadRequestException => (400, new { e.Message }),
+            SberIdUnauthorizedException or SubmissionRequiresAuthorizationException => (401, new { e.Message }),
+            SberIdForbiddenException => (403, new { e.Message }),
             _ => (500, new { e.Message })
         };
         context.Response.StatusCode = status;

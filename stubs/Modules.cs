@@ -1,6 +1,7 @@
 // Stands in for the back end's other modules (contracts, services and MediatR handlers): customer communications and
-// tokens (in-memory stores), accruals (record and log), balance calculation, payroll policies, tracks and receipts
-// (plain answers from nothing), events/operations/integration/platform-sending contracts.
+// tokens (in-memory stores), accruals (record and log), balance calculation, payroll policies and the minimum cashback
+// (answered from the tracks and data of the stand-in data file, StubData), events/operations/integration/platform-sending
+// contracts.
 using System.Collections.Concurrent;
 using Core.Contracts;
 using MediatR;
@@ -161,14 +162,16 @@ namespace PublisherBackend.BalanceCalculation
         Task<long> GetSurrogateCurrencyAmount(string customerId, SurrogateCurrency currency, Guid publisherId);
     }
 
-    // The balance-calculation module is not here: no currency has an amount.
-    public sealed class EmptyCustomerBalanceCalculator : ICustomerBalanceCalculator
+    // The customer's track cashback per currency, floored to hundreds unless includePenny; a surrogate currency's amount
+    // is the cashback of the tracks in that currency.
+    public sealed class TrackCustomerBalanceCalculator(StubData data) : ICustomerBalanceCalculator
     {
         public Task<Dictionary<string, long>> GetCustomerBalance(string customerId, Guid publisherId, bool includePenny) =>
-            Task.FromResult(new Dictionary<string, long>());
+            Task.FromResult(StubData.CashbackByCurrency(data.Tracks(publisherId, customerId))
+                .ToDictionary(x => x.Key, x => includePenny ? x.Value : (long)(Math.Floor(x.Value / 100m) * 100m)));
 
         public Task<long> GetSurrogateCurrencyAmount(string customerId, SurrogateCurrency currency, Guid publisherId) =>
-            Task.FromResult(0L);
+            Task.FromResult(data.Tracks(publisherId, customerId).Where(t => t.Currency == currency.Name).Sum(t => t.Cashback));
     }
 }
 
@@ -182,13 +185,14 @@ namespace PublisherBackend.CustomerPayrollPolicies
         Task<long> GetMinimalCashbackAmount(Guid publisherId, string customerId);
     }
 
-    // The payroll-policy module is not here: nobody is blocked and no minimum applies.
-    public sealed class EmptyCustomerFraudInfoRetriever : ICustomerFraudInfoRetriever
+    // A listed customer has a red report; the publisher's minimal cashback amount, 0 when it has none.
+    public sealed class DataCustomerFraudInfoRetriever(StubData data) : ICustomerFraudInfoRetriever
     {
         public Task<CustomerFraudReport> GetCustomerFraudReportAsync(string customerId, Guid publisherId, CancellationToken ct = default) =>
-            Task.FromResult(new CustomerFraudReport(false));
+            Task.FromResult(new CustomerFraudReport(data.Read().RedFraudCustomers.Contains(new StubCustomer(publisherId, customerId))));
 
-        public Task<long> GetMinimalCashbackAmount(Guid publisherId, string customerId) => Task.FromResult(0L);
+        public Task<long> GetMinimalCashbackAmount(Guid publisherId, string customerId) =>
+            Task.FromResult(data.Read().MinimalCashbackAmounts.GetValueOrDefault(publisherId));
     }
 }
 
@@ -203,9 +207,13 @@ namespace PublisherBackend.PayrollManagement.Contracts.PayrollCreationStatus
             public bool IsSatisfied() => Satisfied;
         }
 
-        public sealed class Handler : IRequestHandler<Query, Result>
+        // Satisfied when the customer's track cashback in the currency (in any one, when none is asked) reaches the
+        // publisher's minimal cashback amount.
+        public sealed class Handler(StubData data, CustomerPayrollPolicies.ICustomerFraudInfoRetriever fraudInfo) : IRequestHandler<Query, Result>
         {
-            public Task<Result> Handle(Query request, CancellationToken ct) => Task.FromResult(new Result(true));
+            public async Task<Result> Handle(Query q, CancellationToken ct) => new(StubData.CashbackByCurrency(data.Tracks(q.PublisherId, q.CustomerId)
+                    .Where(t => q.Currency == null || t.Currency == q.Currency)).Values.DefaultIfEmpty(0).Max()
+                >= await fraudInfo.GetMinimalCashbackAmount(q.PublisherId, q.CustomerId));
         }
     }
 }

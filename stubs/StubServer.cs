@@ -1,6 +1,7 @@
 // Stands in for the outside HTTP servers: the platform API (v3/...), the events API (/v4/events, /v4/operations) and
-// SberID (tokens/v2/oidc, sberbankid/v2.1/userinfo), on http://127.0.0.1:{Stubs:ServerPort}; it also makes the SberID
-// client certificate (self-signed PKCS#12 at sberIdCertificatePath) when there is none.
+// SberID (tokens/v2/oidc, sberbankid/v2.1/userinfo), on http://127.0.0.1:{Stubs:ServerPort}: it records and logs each
+// request, answers track sums and SberID users from the stand-in data file (StubData), and makes the SberID client
+// certificate (self-signed PKCS#12 at sberIdCertificatePath) when there is none.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -25,11 +26,8 @@ public static class StubServer
     // What arrived: "METHOD /path?query" and the body.
     public static ConcurrentQueue<StubRecord> Received { get; } = new();
 
-    // More SberID user-info fields (email, phone_number, given_name, family_name) by code, as a test sets them.
-    public static ConcurrentDictionary<string, JObject> UserInfo { get; } = new();
-
     // Starts the server once per process.
-    public static async Task StartAsync(IConfiguration configuration)
+    public static async Task StartAsync(IConfiguration configuration, ILogger logger)
     {
         await Gate.WaitAsync();
         try
@@ -41,14 +39,25 @@ public static class StubServer
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, configuration.GetValue<int>("Stubs:ServerPort")));
             var app = builder.Build();
+            var data = new StubData(configuration);
             app.Use(async (context, next) =>
             {
                 var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
                 context.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
-                Received.Enqueue(new StubRecord("http", $"{context.Request.Method} {context.Request.Path}{context.Request.QueryString}", body));
+                var route = $"{context.Request.Method} {context.Request.Path}{context.Request.QueryString}";
+                Received.Enqueue(new StubRecord("http", route, body));
+                logger.LogInformation("http {Route} {Body}", route, body);
                 await next();
             });
-            app.MapGet("/v3/track-sums", () => Results.Json(new { totalCount = 0, items = Array.Empty<object>() }));
+            // The asked customers' tracks summed per publisher, customer and currency, paged from page 0.
+            app.MapGet("/v3/track-sums", (int page, int pageCount, string customerIds) =>
+            {
+                var sums = data.Read().Tracks.Where(t => customerIds.Split(',').Contains(t.CustomerId))
+                    .GroupBy(t => (t.PublisherId, t.CustomerId, t.Currency))
+                    .Select(g => new { g.Key.PublisherId, g.Key.CustomerId, g.Key.Currency, Sum = g.Sum(t => t.Cashback) })
+                    .ToArray();
+                return Results.Json(new { totalCount = sums.Length, items = sums.Skip(page * pageCount).Take(pageCount) });
+            });
             app.MapPost("/v3/customers/{customerId}/properties", () => Results.Ok());
             app.MapPost("/v3/customers/{customerId}/extern-ids", () => Results.Ok());
             app.MapPost("/v4/events", () => Results.Ok());
@@ -66,7 +75,7 @@ public static class StubServer
             }).DisableAntiforgery();
             app.MapGet("/sberbankid/v2.1/userinfo", (HttpRequest request) =>
                 CodesByAccessToken.TryGetValue(request.Headers.Authorization.ToString().Replace("Bearer ", ""), out var code)
-                    ? Results.Text(new JObject(UserInfo.GetValueOrDefault(code) ?? new JObject()) { ["sub"] = code }.ToString(), "application/json")
+                    ? Results.Text(new JObject(data.Read().SberIdUsers.GetValueOrDefault(code) ?? new JObject()) { ["sub"] = code }.ToString(), "application/json")
                     : Results.Unauthorized());
             await app.StartAsync();
             _app = app;

@@ -29,6 +29,7 @@ public static class StubsServiceCollectionExtensions
     {
         services.AddMediatR(typeof(StubsMarker).Assembly);
         services.AddSingleton<StubRecords>();
+        services.AddSingleton(new StubData(configuration));
         services.AddSingleton<TokenStore>();
         services.AddSingleton<CommunicationStore>();
         services.AddSingleton<ILockManager, InProcessLockManager>();
@@ -39,8 +40,8 @@ public static class StubsServiceCollectionExtensions
         services.AddSingleton<IConfigHubClient>(new FileConfigHubClient(configuration));
         services.AddSingleton<ICustomerPropertyIdProvider, CustomerPropertyIdProvider>();
         services.AddSingleton<IAccrualManager, RecordingAccrualManager>();
-        services.AddSingleton<ICustomerBalanceCalculator, EmptyCustomerBalanceCalculator>();
-        services.AddSingleton<ICustomerFraudInfoRetriever, EmptyCustomerFraudInfoRetriever>();
+        services.AddSingleton<ICustomerBalanceCalculator, TrackCustomerBalanceCalculator>();
+        services.AddSingleton<ICustomerFraudInfoRetriever, DataCustomerFraudInfoRetriever>();
         services.AddSingleton<ICardRegistrationProvider, TestCardRegistrationProvider>();
         services.Configure<SurrogateCurrenciesOptions>(configuration.GetSection(nameof(SurrogateCurrenciesOptions)));
         foreach (var name in PlatformClientNames.Append(EventHttpClientExtensions.ClientName))

@@ -41,13 +41,14 @@ public sealed class BalanceTests(HostFixture host)
             Order(p, a, 150), Order(p, a, 5000, check: ShopOrderCheckStatus.Canceled),
             Order(p, a, 5000, commit: ShopOrderCommitmentStatus.Canceled), Order(p, a, 5000, deleted: T6.D(2)),
             T6.Bal(p, a, "RUB", 0, storno: 50), T6.Bal(p, a, "USD", 5));
+        T6.Track(host, p, a, "RUB", 1234);
         var client = host.CreateClient();
 
         async Task<string> Real(bool penny) => await (await client.PostAsJsonAsync(
             "/requests/PublisherBackend.CustomerManagement.Contracts.Balance.GetReal.Query",
             new { PublisherId = p, CustomerId = a, ShouldIncludePenny = penny })).Content.ReadAsStringAsync();
-        Assert.Equal("{\"RUB\":700,\"USD\":0}", await Real(false));
-        Assert.Equal("{\"RUB\":790,\"USD\":0}", await Real(true));
+        Assert.Equal("{\"RUB\":2000,\"USD\":0}", await Real(false));
+        Assert.Equal("{\"RUB\":2024,\"USD\":0}", await Real(true));
     }
 
     [Fact]
@@ -110,16 +111,18 @@ public sealed class BalanceTests(HostFixture host)
     }
 
     [Theory]
-    [InlineData("RUB,USD", "", false, "RUB:100,USD:50,USD:7")]
-    [InlineData("", "USD", false, "EUR:20,RUB:100")]
-    [InlineData("RUB,USD", "USD", false, "RUB:100")]
-    [InlineData("RUB", "", true, "RUB:0,RUB:0,RUB:100")]
+    [InlineData("RUB,USD", "", false, "RUB:100,RUB:40,USD:50,USD:7")]
+    [InlineData("", "USD", false, "EUR:20,RUB:100,RUB:40")]
+    [InlineData("RUB,USD", "USD", false, "RUB:100,RUB:40")]
+    [InlineData("RUB", "", true, "RUB:0,RUB:0,RUB:0,RUB:100,RUB:40")]
     public async Task Balance_operations_currency_include_exclude_and_zero_entries(string include, string exclude, bool zero, string expected)
     {
         var p = Guid.NewGuid();
         var a = $"a{p:N}";
         await T6.Seed(host, T6.Reg(p, a), T6.Acc(p, a, "RUB", 100), T6.Acc(p, a, "RUB", 0), T6.Acc(p, a, "USD", 50),
-            T6.Acc(p, a, "EUR", 20), Pay(p, a, 7, cur: "USD"), Pay(p, a, 0));
+            T6.Acc(p, a, "EUR", 20), Pay(p, a, 7, cur: "USD"), Pay(p, a, 0),
+            T6.Track(host, p, a, "RUB", 40), T6.Track(host, p, a, "RUB", 0, item: true), T6.Track(host, p, a, "USD", 0, item: true));
+        T6.Track(host, p, "other", "RUB", 9);
         string[]? Split(string s) => s == "" ? null : s.Split(',');
 
         var operations = await Operations(a, new() { IncludeCurrencies = Split(include), ExcludeCurrencies = Split(exclude), AllowZeroEntries = zero }, p);

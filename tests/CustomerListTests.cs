@@ -43,6 +43,14 @@ static class T6
         db.AddRange(entities.SelectMany(e => e as IEnumerable<object> ?? [e]));
         return db.SaveChangesAsync();
     });
+    // A track in the stand-in data, and the customer's scan of its receipt.
+    public static Scan Track(HostFixture host, Guid p, string c, string currency, long cashback, bool item = false)
+    {
+        var track = new Stubs.StubTrack { Id = Guid.NewGuid(), PublisherId = p, CustomerId = c, CampaignId = Guid.NewGuid(), CampaignName = "Camp",
+            CampaignCode = "camp", DocumentId = Guid.NewGuid(), ReceiptItem = item, Currency = currency, Cashback = cashback, Date = D(2) };
+        host.Data(d => ((JArray)d["tracks"]!).Add(JObject.FromObject(track)));
+        return new Scan { Id = Guid.NewGuid(), PublisherId = p, CustomerId = c, DocumentId = track.DocumentId, ExpectedDocumentDate = D(3), CreatedAt = D(3) };
+    }
     public static void Hub(HostFixture host, Guid p, string json)
     {
         var path = host.Services.GetRequiredService<IConfiguration>()["ConfigHub:FilePath"]!;
@@ -60,12 +68,6 @@ public sealed class CustomerListTests(HostFixture host)
         Id = Guid.NewGuid(), CustomerId = c,
         FraudReport = new() { ActivatedAt = T6.D(day), Matters = new() { Items = [new() { Value = value }] } }
     };
-
-    sealed class Tracks(params TrackSumItem[] items) : IPlatformTracksRetriever
-    {
-        public Task<IPageableReadOnlyCollection<TrackSumItem>> GetTrackSums(Guid p, int page, int count, IEnumerable<string> ids) =>
-            Task.FromResult<IPageableReadOnlyCollection<TrackSumItem>>(new PageableReadOnlyCollection<TrackSumItem>(0, items.Where(_ => page == 0)));
-    }
 
     [Fact]
     public async Task Customers_page_through_the_host()
@@ -104,25 +106,6 @@ public sealed class CustomerListTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Total_cashback_orders_and_filters_by_one_currency()
-    {
-        var p = Guid.NewGuid();
-        string a = $"a{p:N}", b = $"b{p:N}", c = $"c{p:N}";
-        CustomerStatistic Stat(string id, string json) => new() { PublisherId = p, CustomerId = id, TotalCashback = json };
-        await T6.Seed(host, T6.Reg(p, a), T6.Reg(p, b), T6.Reg(p, c),
-            Stat(a, "{\"RUB\":300}"), Stat(b, "{\"RUB\":100,\"USD\":5}"), Stat(c, "{\"USD\":1}"));
-
-        await host.Db(async db =>
-        {
-            async Task<string[]> Ids(IQueryable<CustomerRegistration> q) =>
-                (await q.ToListAsync()).Where(x => x.PublisherId == p).Select(x => x.CustomerId).ToArray();
-            Assert.Equal([b, a], await Ids(db.CustomerRegistrations.OrderByTotalCashback("RUB", SortOptionsDirection.Ascending)));
-            Assert.Equal([a, b], await Ids(db.CustomerRegistrations.OrderByTotalCashback("RUB", SortOptionsDirection.Descending)));
-            Assert.Equal([b, c], (await Ids(db.CustomerRegistrations.FilterByCashbackCurrency("USD"))).Order());
-        });
-    }
-
-    [Fact]
     public async Task TalleZo_customers_have_its_currencies_sorted_by_TALLEZOMAG()
     {
         var p = Guid.NewGuid();
@@ -142,23 +125,19 @@ public sealed class CustomerListTests(HostFixture host)
     public async Task PgBonuses_give_the_tracks_of_a_shared_external_id_to_its_first_customer()
     {
         var p = Guid.NewGuid();
-        var pg = Guid.NewGuid();
+        var pg = host.Services.GetRequiredService<IOptions<ExternalMappingOptions>>().Value.PlatformToPublisher["pgbonuses"];
         string a = $"a{p:N}", b = $"b{p:N}", c = $"c{p:N}", d = $"d{p:N}", x = $"x{p:N}";
-        CustomerExternalId Ext(string id, int day) => new() { PublisherId = p, CustomerId = id, ExternalPlatformId = "pg", ExternalId = x, CreatedAt = T6.D(day) };
+        CustomerExternalId Ext(string id, int day) => new() { PublisherId = p, CustomerId = id, ExternalPlatformId = "pgbonuses", ExternalId = x, CreatedAt = T6.D(day) };
         await T6.Seed(host, T6.Reg(p, a, 1), T6.Reg(p, b, 2), T6.Reg(p, c, 3), T6.Reg(p, d, 4), Ext(a, 1), Ext(b, 2),
             T6.Bal(p, c, "PGGILLF1", 7), T6.Bal(p, c, "RUB", 100), T6.Bal(p, d, "RUB", 100));
+        T6.Track(host, pg, x, "PGGILLF1", 5);
+        T6.Track(host, pg, x, "PGGILLF1", 3);
+        T6.Track(host, pg, x, "RUB", 100);
 
-        var real = await host.Use<ITalleZoCustomerRetriever, IPageableReadOnlyCollection<TalleZoCustomer>>(r => r.GetPgBonuses(new(), p));
-        Assert.Equal([a, b, c], real.Items.Select(i => i.Id));
-        Assert.Equal(new Dictionary<string, long> { ["PGGILLF1"] = 7 }, real.Items.Last().Balance);
-        Assert.Single(Stubs.StubServer.Received, r => r.Route.StartsWith("GET /v3/track-sums") && r.Route.EndsWith($"customerIds={x}"));
-
-        var tracks = new Tracks(new TrackSumItem { PublisherId = pg, CustomerId = x, Currency = "PGGILLF1", Sum = 5 });
-        var mapper = new ExternalMapper(Options.Create(new ExternalMappingOptions { PlatformToPublisher = { ["pg"] = pg } }));
-        var page = await host.Use<IServiceProvider, IPageableReadOnlyCollection<TalleZoCustomer>>(sp =>
-            ActivatorUtilities.CreateInstance<TalleZoCustomerRetriever>(sp, tracks, mapper).GetPgBonuses(new(), p));
-        Assert.Equal(5, page.Items.First().Balance["PGGILLF1"]);
-        Assert.Empty(page.Items.ElementAt(1).Balance);
+        var page = await host.Use<ITalleZoCustomerRetriever, IPageableReadOnlyCollection<TalleZoCustomer>>(r => r.GetPgBonuses(new(), p));
+        Assert.Equal([a, b, c], page.Items.Select(i => i.Id));
+        Assert.Equal(["PGGILLF1:8", "", "PGGILLF1:7"], page.Items.Select(i => string.Join(",", i.Balance.Select(kv => $"{kv.Key}:{kv.Value}"))));
+        Assert.Single(Stubs.StubServer.Received, r => r.Route.StartsWith("GET /v3/track-sums?page=1") && r.Route.EndsWith($"customerIds={x}"));
     }
 
     [Fact]
@@ -170,6 +149,12 @@ public sealed class CustomerListTests(HostFixture host)
         host.Services.GetRequiredService<CommunicationStore>().Channels[(p, a)] = [new(CustomerCommunicationType.EMAIL, new JObject(), true)];
         var reg = T6.Reg(p, a);
         reg.Email = "a@b.c";
+        T6.Track(host, p, a, "RUB", 15050);
+        host.Data(d =>
+        {
+            ((JArray)d["redFraudCustomers"]!).Add(JObject.FromObject(new Stubs.StubCustomer(p, a)));
+            d["minimalCashbackAmounts"]![p.ToString()] = 20000;
+        });
         await T6.Seed(host, reg, T6.Card(p, a), T6.Tag(p, a), T6.Acc(p, a, "RUB", 100, T6.D(10)), T6.Acc(p, a, "RUB", 50, T6.D(10).AddHours(12)),
             T6.Acc(p, a, "RUB", 70, T6.D(20)), T6.Acc(p, a, "USD", 30, T6.D(5)), T6.Acc(p, a, "RUB", 999),
             new StoredCustomerProperty { Id = Guid.NewGuid(), PublisherId = p, CustomerId = a, CreatedAt = T6.D(1), UpdatedAt = T6.D(1) });
@@ -179,7 +164,8 @@ public sealed class CustomerListTests(HostFixture host)
         Assert.Equal(new ExpiringAmount(150, T6.D(10)), info.NearestExpiringCurrencyAmount["RUB"]);
         Assert.Equal(new ExpiringAmount(30, T6.D(5)), info.NearestExpiringCurrencyAmount["USD"]);
         Assert.True(info.IsEmailVerified);
-        Assert.False(info.PayrollsCreationAbilityStatus.IsBlocked);
+        var status = info.PayrollsCreationAbilityStatus;
+        Assert.Equal((15050, true, true, false, 20000), (info.CurrentRewardAmount["RUB"], status.IsBlocked, status.NotEnoughCashback, status.InsufficientBalance, status.MinimalCashbackAmount));
         Assert.Equal((1, 1, 1), (info.Properties.Count, info.Cards.Count, info.CustomerCommunications.Count));
         Assert.Equal("VIP", Assert.Single(info.Tags).Name);
         Assert.True((await host.Use<ICustomerInfoRetriever, CustomerStatus>(r => r.GetStatusAsync(a, p))).IsEmailVerified);

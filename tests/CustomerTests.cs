@@ -172,6 +172,18 @@ public sealed class CustomerTests(HostFixture host)
             .Append(new() { Id = Guid.NewGuid(), Code = "all", IsAvailableForAll = true });
         var filtered = await host.Use<ICampaignPermissionFilter, IReadOnlyCollection<Campaign>>(f => f.FilterCampaigns(campaigns, c, pub, utm));
         Assert.Equal(["a", "all"], filtered.Select(x => x.Code));
+
+        // The customer's own campaigns (the permissions its registration published) come before the source option's.
+        var (own, tg) = (Id(), await Seed(new() { PublisherId = pub, UtmSource = "tg" }, ("d", false, false)));
+        await Register(new() { PublisherId = pub, CustomerId = own, UtmOptions = new() { Source = "tg" } });
+        await host.Db(async db =>
+        {
+            (await db.CustomerSourceOptions.FindAsync(tg.Id))!.DeletedAt = DateTime.UtcNow;
+            await db.SaveChangesAsync();
+        });
+        var mine = await host.Use<ICampaignPermissionFilter, CampaignPermissions>(f => f.GetAsync(own, utm, pub));
+        Assert.Equal(["a", "d"], mine.AllowedCampaignCodes.Order());
+        Assert.Empty(mine.DeniedCampaignCodes);
     }
 
     [Fact]
@@ -281,7 +293,7 @@ public sealed class CustomerTests(HostFixture host)
     {
         var (pub, code) = (Guid.NewGuid(), Id());
         await Register(new() { PublisherId = pub, CustomerId = code });
-        StubServer.UserInfo[code] = new() { ["email"] = " ann@x.io ", ["phone_number"] = "+7 (999) 123-45-67", ["given_name"] = "Ann", ["family_name"] = "Lee" };
+        host.Data(d => d["sberIdUsers"]![code] = new JObject { ["email"] = " ann@x.io ", ["phone_number"] = "+7 (999) 123-45-67", ["given_name"] = "Ann", ["family_name"] = "Lee" });
 
         var result = await host.Send(new C.SberId.RegisterCustomer.Command(pub, code));
 
@@ -296,7 +308,8 @@ public sealed class CustomerTests(HostFixture host)
 
     [Fact]
     public async Task SberId_sign_in_with_an_empty_code_is_refused_as_a_bad_request() =>
-        await Assert.ThrowsAsync<SberIdBadRequestException>(() => host.Send(new C.SberId.RegisterCustomer.Command(Guid.NewGuid(), "")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await host.CreateClient().PostAsJsonAsync("/requests/PublisherBackend.CustomerManagement.Contracts.SberId.RegisterCustomer.Command",
+            new { PublisherId = Guid.NewGuid(), Auth_code = "" })).StatusCode);
 
     [Fact]
     public async Task Password_from_a_customer_id_is_strong_and_the_same_for_the_same_id()

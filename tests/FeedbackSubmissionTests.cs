@@ -177,7 +177,9 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
         var mail = await Node(root, NT.EmailInput, Input(), 2);
 
         await Process(null, (root, "true"), (inherits, "true"), (mail, "a@b.ru"));
-        await Assert.ThrowsAsync<SubmissionRequiresAuthorizationException>(() => Process(null, (root, "true"), (closed, "true"), (mail, "a@b.ru")));
+        var form = new MultipartFormDataContent { { new StringContent(_pub.ToString()), "publisherId" }, { new StringContent("true"), root.ToString() },
+            { new StringContent("true"), closed.ToString() }, { new StringContent("a@b.ru"), mail.ToString() } };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.CreateClient().PostAsync("/feedback/submissions", form)).StatusCode);
         await Process("c1", (root, "true"), (closed, "true"), (mail, "a@b.ru"));
     }
 
@@ -204,7 +206,8 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
     [Fact]
     public async Task Legacy_feedback_through_the_host_uploads_stores_and_posts_the_ticket()
     {
-        var (customer, email, receipt) = ("c-" + _pub, $"{_pub:N}@example.com", Guid.NewGuid());
+        var (customer, email) = ("c-" + _pub, $"{_pub:N}@example.com");
+        var receipt = T6.Track(host, _pub, customer, "RUB", 100).DocumentId!.Value;
         var args = JArray.FromObject(new object[]
         {
             customer, _pub,
@@ -243,6 +246,7 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
 
         Assert.Equal(["Email:missing"], await Refused(new() { Message = "m" }));
         Assert.Equal(["Email:invalid"], await Refused(new() { Email = "a@b", Message = "m" }));
+        Assert.Equal(["ReceiptId:invalid"], await Refused(new() { Email = "a@b.ru", Message = "m", ReceiptId = Guid.NewGuid() }));
         Assert.Equal(["Message"], (await Refused(new() { Email = "a@b.ru", Message = "  " })).Select(f => f.Split(':')[0]).Distinct());
         Assert.Equal(["ReceiptCampaignCodes:invalid", "ReceiptItemCampaigns:invalid"], await Refused(new()
         {

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using PublisherBackend.Storage;
 
 namespace PublisherBackend.CustomerManagement.Tests;
@@ -14,14 +15,26 @@ public sealed class HostFixture : WebApplicationFactory<Program>
     // The stand-in server on a free port, and a copy of the host's config hub file that points at it.
     public int StubPort { get; } = FreePort();
 
+    // A copy of the host's stand-in data file, changed by Data.
+    private readonly string _dataPath = Path.GetTempFileName();
+
+    public void Data(Action<JObject> change)
+    {
+        var data = JObject.Parse(File.ReadAllText(_dataPath));
+        change(data);
+        File.WriteAllText(_dataPath, data.ToString());
+    }
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "stubdata.json"), _dataPath, true);
         var configHub = Path.Combine(Path.GetTempPath(), _database + ".json");
         File.WriteAllText(configHub, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "confighub.json"))
             .Replace("127.0.0.1:5081", $"127.0.0.1:{StubPort}"));
         builder.UseSetting("ConnectionStrings:PublisherBackend",
                 $"Host=127.0.0.1;Database={_database};Username=postgres;Password=postgres")
             .UseSetting("ConfigHub:FilePath", configHub)
+            .UseSetting("Stubs:DataPath", _dataPath)
             .UseSetting("Stubs:ServerPort", StubPort.ToString());
     }
 

@@ -26,6 +26,7 @@ public class BalanceOperationsRetriever : IBalanceOperationsRetriever
     {
         var trackReceiptsPage = await _mediator.Send(new GetTrackReceiptsPage.Query
         {
+            PublisherId = publisherId, CustomerId = customerId,
             AllowZeroEntries = request.AllowZeroEntries,
             IncludeCurrencies = request.IncludeCurrencies,
             ExcludeCurrencies = request.ExcludeCurrencies,
@@ -34,6 +35,7 @@ public class BalanceOperationsRetriever : IBalanceOperationsRetriever
         });
         var trackReceiptItemsPage = await _mediator.Send(new GetTrackReceiptItemsPage.Query
         {
+            PublisherId = publisherId, CustomerId = customerId,
             AllowZeroEntries = request.AllowZeroEntries,
             IncludeCurrencies = request.IncludeCurrencies,
             ExcludeCurrencies = request.ExcludeCurrencies,

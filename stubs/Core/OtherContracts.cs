@@ -139,10 +139,19 @@ namespace Core.CustomerCampaigns.Contracts.GetPage
         public DateTimeOffset? StartedAtTo { get; set; }
     }
 
-    // The customer-campaigns module is not here: no customer has campaigns of its own.
-    public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<CustomerCampaign>>
+    // The customer's campaigns are the campaign permission requests that the module published (as the bus stand-in
+    // recorded them) for that publisher and customer, started by StartedAtTo when it is given.
+    public sealed class QueryHandler(Stubs.StubRecords records) : IRequestHandler<Query, PageableReadOnlyCollection<CustomerCampaign>>
     {
-        public Task<PageableReadOnlyCollection<CustomerCampaign>> Handle(Query request, CancellationToken ct) =>
-            Task.FromResult(new PageableReadOnlyCollection<CustomerCampaign>());
+        public Task<PageableReadOnlyCollection<CustomerCampaign>> Handle(Query q, CancellationToken ct) =>
+            Task.FromResult(records.Items.Select(r => r.Payload).OfType<PublisherBackend.PlatformSending.Contracts.CampaignPermissionRequest>()
+                .Where(r => r.PublisherId == q.PublisherId && r.CustomerId == q.CustomerId && (q.StartedAtTo == null || r.StartedAt == null || r.StartedAt <= q.StartedAtTo))
+                .Select(r => new CustomerCampaign
+                {
+                    CampaignCode = r.CampaignCode, StartedAt = r.StartedAt,
+                    Permission = r.Permission == PublisherBackend.Platform.Contracts.Campaign.CustomerCampaignPermission.Deny
+                        ? CustomerCampaignPermission.Denied : CustomerCampaignPermission.Allowed
+                })
+                .ToPageableReadOnlyCollection());
     }
 }
