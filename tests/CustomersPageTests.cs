@@ -14,10 +14,10 @@ public sealed class CustomersPageTests(HostFixture host)
         Guid p = Guid.NewGuid(), q = Guid.NewGuid();
         var ids = Enumerable.Range(0, 11).Select(i => $"{i:D2}{p:N}").ToArray();
         var regs = ids.Select((id, i) => { var r = T6.Reg(p, id, i + 1); r.UpdatedAt = T6.D(28 - i); return r; }).ToArray();
-        CustomerStatistic Stat(string id, string json) => new() { PublisherId = p, CustomerId = id, TotalCashback = json };
+        CustomerStatistic Stat(string id, string json, Guid? pub = null) => new() { PublisherId = pub ?? p, CustomerId = id, TotalCashback = json };
         Scan Scan(Guid pub, int day) => new() { Id = Guid.NewGuid(), PublisherId = pub, CustomerId = ids[0], CreatedAt = T6.D(day) };
         await T6.Seed(host, regs, ids.Select((id, i) => Stat(id, $"{{\"RUB\":{(i * 7 % 11 + 1) * 100}}}")), T6.Reg(p, $"x{p:N}", 12), Stat($"x{p:N}", "{\"USD\":5}"),
-            T6.Card(p, ids[0]), T6.Bal(p, ids[0], "RUB", 5), Scan(p, 3), T6.Reg(q, ids[0]), T6.Bal(q, ids[0], "RUB", 9), Scan(q, 9),
+            T6.Card(p, ids[0]), T6.Bal(p, ids[0], "RUB", 5), Scan(p, 3), T6.Reg(q, ids[0]), Stat(ids[0], "{\"RUB\":5000}", q), T6.Bal(q, ids[0], "RUB", 9), Scan(q, 9),
             new DbMarketplaceEmail { Id = Guid.NewGuid(), PublisherId = p, CustomerId = ids[0], Email = "m@b.c", CreatedAt = T6.D(1) });
         var client = host.CreateClient();
         async Task<JObject> Get(object request)

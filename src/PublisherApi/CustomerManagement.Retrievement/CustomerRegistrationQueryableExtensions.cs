@@ -10,7 +10,7 @@ public static class CustomerRegistrationQueryableExtensions
         Core.Contracts.Http.SortOptionsDirection direction)
     {
         string sql = @"select * from (select customer_registrations.*, cs.total_cashback -> {0} currency_cashback from customer_registrations
-                join customer_statistic cs on customer_registrations.customer_id = cs.customer_id) p where currency_cashback is not null";
+                join customer_statistic cs on customer_registrations.customer_id = cs.customer_id and customer_registrations.publisher_id = cs.publisher_id) p where currency_cashback is not null";
         switch (direction)
         {
             case Core.Contracts.Http.SortOptionsDirection.Ascending:
@@ -28,7 +28,7 @@ public static class CustomerRegistrationQueryableExtensions
         string currency)
     {
         string sql = @"select * from (select customer_registrations.*, cs.total_cashback -> {0} currency_cashback from customer_registrations
-                join customer_statistic cs on customer_registrations.customer_id = cs.customer_id) p where currency_cashback is not null";
+                join customer_statistic cs on customer_registrations.customer_id = cs.customer_id and customer_registrations.publisher_id = cs.publisher_id) p where currency_cashback is not null";
 
         return customerRegistrations.FromSqlRaw(sql, currency);
     }
