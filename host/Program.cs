@@ -68,7 +68,7 @@ app.MapPost("/services/{name}/{method}", async (string name, string method, Http
     if (result is Task task)
     {
         await task;
-        result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
+        result = target.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
     }
     return Results.Text(JsonConvert.SerializeObject(result, json), "application/json");
 });

@@ -127,5 +127,6 @@ public sealed class BalanceTests(HostFixture host)
 
         var operations = await Operations(a, new() { IncludeCurrencies = Split(include), ExcludeCurrencies = Split(exclude), AllowZeroEntries = zero }, p);
         Assert.Equal(expected, string.Join(",", operations.Items.Select(x => $"{x.Currency}:{x.Amount}").Order(StringComparer.Ordinal)));
+        Assert.Equal((uint)operations.Items.Count, operations.TotalCount);
     }
 }

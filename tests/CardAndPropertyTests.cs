@@ -125,7 +125,7 @@ public sealed class CardAndPropertyTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Property_is_sent_to_the_platform_and_kept_once_under_its_id()
+    public async Task Property_is_sent_to_the_platform_and_kept_once_under_its_id_with_the_last_value()
     {
         var publisherId = Guid.NewGuid();
         var customerId = NewCustomer();
@@ -134,7 +134,7 @@ public sealed class CardAndPropertyTests(HostFixture host)
                 new CreateRequest { CustomerId = customerId, Key = CustomerPropertyKeys.Birthday, Value = value }, publisherId); return true; });
 
         var all = await host.Use<IPropertyManager, IReadOnlyCollection<CustomerPropertiesDto>>(m => m.GetAll(customerId, publisherId));
-        Assert.Equal((CustomerPropertyKeys.Birthday, "1990-01-01"), (Assert.Single(all).Key, (string?)all.Single().Value));
+        Assert.Equal((CustomerPropertyKeys.Birthday, "2000-02-02"), (Assert.Single(all).Key, (string?)all.Single().Value));
         Assert.Equal(2, StubServer.Received.Count(r => r.Route.Contains($"/v3/customers/{customerId}/properties")));
     }
 

@@ -119,6 +119,12 @@ public sealed class CustomerListTests(HostFixture host)
         Assert.Equal([b, a], page.Items.Select(x => x.Id));
         Assert.Equal(T6.D(6), page.Items.Last().LastScannedAt);
         Assert.Equal(5, page.Items.Last().Balance["RUB"]);
+
+        // Pages follow the TALLEZOMAG order over all customers, not only inside the page.
+        var more = Enumerable.Range(0, 10).Select(i => $"m{i}{p:N}").ToArray();
+        await T6.Seed(host, more.SelectMany((m, i) => new object[] { T6.Reg(p, m), T6.Bal(p, m, "TALLEZOMAG", i == 9 ? 100 : 1) }).ToArray());
+        Assert.Equal([more[9], b, a], (await host.Use<ITalleZoCustomerRetriever, IPageableReadOnlyCollection<TalleZoCustomer>>(r => r.Get(new() { PageCount = 10 }, p)))
+            .Items.Take(3).Select(x => x.Id));
     }
 
     [Fact]
@@ -145,7 +151,7 @@ public sealed class CustomerListTests(HostFixture host)
     {
         var p = Guid.NewGuid();
         var a = $"a{p:N}";
-        T6.Hub(host, p, "{'customerManagement.communicationChannelsVerification':{'email':{'isEnabled':true}}}");
+        T6.Hub(host, p, "{'customerManagement.communicationChannelsVerification':{'email':{'isEnabled':true}},'publisherSettings':{'minimalPayrollAmount':null}}");
         host.Services.GetRequiredService<CommunicationStore>().Channels[(p, a)] = [new(CustomerCommunicationType.EMAIL, new JObject(), true)];
         var reg = T6.Reg(p, a);
         reg.Email = "a@b.c";

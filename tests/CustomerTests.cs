@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using Core.Exceptions;
+using Core.RabbitMqTransport;
 using Core.RedisStorage;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
@@ -85,7 +86,7 @@ public sealed class CustomerTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Register_rolls_back_and_posts_RollbackRegistration_when_the_operations_call_fails()
+    public async Task Register_rolls_back_and_posts_RollbackRegistration_when_the_operations_call_or_a_later_step_fails()
     {
         var (pub, c, seen) = (Guid.NewGuid(), Id(), new ConcurrentQueue<string>());
         await using var failing = host.WithWebHostBuilder(b => b.ConfigureTestServices(s => s
@@ -97,6 +98,16 @@ public sealed class CustomerTests(HostFixture host)
 
         Assert.Null(await Reg(pub, c));
         Assert.Contains(seen, s => s.StartsWith("/v4/events") && s.Contains("RollbackRegistration") && s.Contains(c));
+
+        // A step after the commit fails: its own error comes out, and the rollback event is posted all the same.
+        var later = Id();
+        await using var failingLater = host.WithWebHostBuilder(b => b.ConfigureTestServices(s => s
+            .AddHttpClient(EventHttpClientExtensions.ClientName).ConfigurePrimaryHttpMessageHandler(() => new Answer(seen, afterCommit: true))));
+        using var laterScope = failingLater.Services.CreateScope();
+        await Assert.ThrowsAsync<HttpRequestException>(() => laterScope.ServiceProvider
+            .GetRequiredService<ICustomerRegistrationManager>().TryRegisterCustomer(new() { PublisherId = pub, CustomerId = later }));
+        Assert.NotNull(await Reg(pub, later));
+        Assert.Contains(seen, s => s.StartsWith("/v4/events") && s.Contains("RollbackRegistration") && s.Contains(later));
     }
 
     [Fact]
@@ -184,6 +195,12 @@ public sealed class CustomerTests(HostFixture host)
         var mine = await host.Use<ICampaignPermissionFilter, CampaignPermissions>(f => f.GetAsync(own, utm, pub));
         Assert.Equal(["a", "d"], mine.AllowedCampaignCodes.Order());
         Assert.Empty(mine.DeniedCampaignCodes);
+
+        // Of two customer campaigns with one code, the one started last decides the filter.
+        await host.Services.GetRequiredService<IBusPublisher<CampaignPermissionRequest>>().Publish(new(pub)
+            { CustomerId = own, CampaignCode = "d", Permission = Permission.Deny, StartedAt = DateTime.UtcNow });
+        filtered = await host.Use<ICampaignPermissionFilter, IReadOnlyCollection<Campaign>>(f => f.FilterCampaigns(campaigns, own, pub, utm));
+        Assert.Equal(["a", "all"], filtered.Select(x => x.Code));
     }
 
     [Fact]
@@ -353,12 +370,16 @@ public sealed class CustomerTests(HostFixture host)
         .Where(r => r.Route == "POST " + route && ((string)r.Payload!).Contains(customerId))
         .Select(r => JObject.Parse((string)r.Payload!)["Type"]!.ToString()).ToArray();
 
-    private sealed class Answer(ConcurrentQueue<string> seen) : HttpMessageHandler
+    // Fails the operations call, or (afterCommit) the CustomerCreated event.
+    private sealed class Answer(ConcurrentQueue<string> seen, bool afterCommit = false) : HttpMessageHandler
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            seen.Enqueue(request.RequestUri!.AbsolutePath + await request.Content!.ReadAsStringAsync(ct));
-            return new(request.RequestUri.AbsolutePath == "/v4/operations" ? HttpStatusCode.InternalServerError : HttpStatusCode.OK);
+            var sent = request.RequestUri!.AbsolutePath + await request.Content!.ReadAsStringAsync(ct);
+            seen.Enqueue(sent);
+            if (afterCommit && sent.Contains("CustomerCreated"))
+                throw new HttpRequestException("events down");
+            return new(!afterCommit && request.RequestUri.AbsolutePath == "/v4/operations" ? HttpStatusCode.InternalServerError : HttpStatusCode.OK);
         }
     }
 }

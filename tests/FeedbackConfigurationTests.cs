@@ -195,14 +195,18 @@ public sealed class FeedbackConfigurationTests(HostFixture host)
     }
 
     [Fact]
-    public async Task A_node_cannot_become_the_child_of_its_own_child()
+    public async Task A_node_cannot_become_the_child_of_itself_or_of_its_descendants()
     {
         var root = await Add(null, "root");
         var a = await Add(root, "a");
         var child = await Add(a, "child");
+        var grandchild = await Add(child, "grandchild");
 
-        var failure = Assert.Single((await Refused(() => Update(a, child, "a", 0))).Errors);
-        Assert.Equal("Child element cannot be parent", failure.ErrorMessage);
+        foreach (var parent in new[] { child, grandchild, a })
+        {
+            var failure = Assert.Single((await Refused(() => Update(a, parent, "a", 0))).Errors);
+            Assert.Equal("Child element cannot be parent", failure.ErrorMessage);
+        }
         Assert.Equal("a0*", await Level(root));
     }
 }

@@ -58,14 +58,17 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
         var hidden = await Node(open, NT.TextBlock, "{content:'x',isVisibleToAnonymous:false}", 2);
         var closed = await Node(root, NT.Section, "{title:'Closed'}");
         await Node(root, NT.Section, "{title:'Off',isVisibleToAnonymous:true}", 2, active: false);
+        var inner = await Node(open, NT.Section, "{title:'Inner'}", 3);
+        var deep = await Node(inner, NT.SinglelineTextInput, Input());
 
         var signedIn = (await host.Send(new Feedback.GetNodesPage.Query(root, true, true))).Items;
         Assert.Equal(new[] { closed, open }.Select(id => id.ToString("N")), signedIn.Select(n => n.Id));
-        Assert.Equal(new[] { mail, text, hidden }.Select(id => id.ToString("N")), signedIn.Last().Children!.Select(n => n.Id));
+        Assert.Equal(new[] { mail, text, hidden, inner }.Select(id => id.ToString("N")), signedIn.Last().Children!.Select(n => n.Id));
 
         var anonymous = Assert.Single((await host.Send(new Feedback.GetNodesPage.Query(root, true, false))).Items);
         Assert.Equal(open.ToString("N"), anonymous.Id);
-        Assert.Equal(new[] { mail, text }.Select(id => id.ToString("N")), anonymous.Children!.Select(n => n.Id));
+        Assert.Equal(new[] { mail, text, inner }.Select(id => id.ToString("N")), anonymous.Children!.Select(n => n.Id));
+        Assert.Equal(deep.ToString("N"), Assert.Single(anonymous.Children!.Last().Children!).Id);
     }
 
     [Fact]
@@ -76,6 +79,7 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
         var mail = await Node(root, NT.EmailInput, "{title:'Mail',isRequired:true}");
         var phone = await Node(root, NT.PhoneInput, "{title:'Phone',isRequired:false}", 1);
         var files = await Node(root, NT.FilesInput, Input(",maxCount:2,allowedTypes:['image/png']"), 2);
+        var text = await Node(root, NT.SinglelineTextInput, "{title:'Text',isRequired:false}", 3);
         var png = new ByteArrayContent([137, 80, 78, 71]);
         png.Headers.ContentType = new("image/png");
         var form = new MultipartFormDataContent
@@ -84,7 +88,8 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
             { new StringContent("true"), root.ToString() },
             { new StringContent("user@example.com"), mail.ToString() },
             { new StringContent("+7 999 123-45-67"), phone.ToString() },
-            { png, files.ToString(), "a.png" }
+            { png, files.ToString(), "a.png" },
+            { new StringContent("<b>hi</b>\nthere"), text.ToString() }
         };
 
         var answer = await host.CreateClient().PostAsync("/feedback/submissions", form);
@@ -96,6 +101,7 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
         Assert.Contains($"<h2>{title}</h2>", email.Content);
         Assert.Contains("<h4>Mail</h4><ol><li>user@example.com</li></ol>", email.Content);
         Assert.Contains("<h4>Phone</h4><ol><li>+7 999 123-45-67</li></ol>", email.Content);
+        Assert.Contains("<h4>Text</h4><ol><li>&lt;b&gt;hi&lt;/b&gt;<br/>there</li></ol>", email.Content);
         var file = Assert.Single(email.Attachments!);
         Assert.Equal(("F_a.png", "image/png"), (file.Name, file.MimeType));
         Assert.Equal([137, 80, 78, 71], file.Data);
@@ -255,6 +261,8 @@ public sealed class FeedbackSubmissionTests(HostFixture host)
         }));
         Assert.Equal(["x[0].Data:fileTooLarge"], await Refused(new() { Email = "a@b.ru", Message = "m" }, File(7340033, "image/png")));
         Assert.Equal(["x[0].MimeType:invalidMimeType"], await Refused(new() { Email = "a@b.ru", Message = "m" }, File(1, "text/plain")));
+        Assert.Equal(["x[0].Data"], (await Refused(new() { Email = "a@b.ru", Message = "m" }, new FeedbackRequestAttachment { Name = "a", MimeType = "image/png" }))
+            .Select(f => f.Split(':')[0]));
 
         using var scope = host.Services.CreateScope();
         var consent = new FeedbackRequestValidator(scope.ServiceProvider.GetRequiredService<IMediator>(), Options.Create(new FeedbackRequestPropertyOptions

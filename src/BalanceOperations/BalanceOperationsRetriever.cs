@@ -231,7 +231,7 @@ public class BalanceOperationsRetriever : IBalanceOperationsRetriever
         }
 
         var collection = new PageableReadOnlyCollection<BalanceOperation>(
-            trackReceiptItemsPage.TotalCount + accruals.TotalCount + payrolls.TotalCount,
+            trackReceiptsPage.TotalCount + trackReceiptItemsPage.TotalCount + accruals.TotalCount + payrolls.TotalCount,
             items.OrderByDescending(o => o.CreatedAt));
 
         return collection;

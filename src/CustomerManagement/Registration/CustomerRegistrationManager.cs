@@ -291,7 +291,8 @@ public class CustomerRegistrationManager : ICustomerRegistrationManager
         }
         catch (Exception)
         {
-            await transaction.RollbackAsync();
+            if (_dbContext.Database.CurrentTransaction != null)
+                await transaction.RollbackAsync();
             FailedRegistrationCall.WithLabels(new[] { request.PublisherId.ToString() }).Inc();
             var @event = new Event
             {

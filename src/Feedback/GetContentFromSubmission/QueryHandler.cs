@@ -44,8 +44,8 @@ public sealed class QueryHandler : IRequestHandler<Query, SubmissionContent>
             contentBuilder.Append("<ol>");
             foreach (var value in textInputValue.Values)
             {
-                var textValue = ((string)value)
-                    .Trim()
+                var textValue = System.Net.WebUtility.HtmlEncode(((string)value)
+                    .Trim())
                     .Replace("\n", "<br/>");
                 
                 contentBuilder.Append("<li>").Append(textValue).Append("</li>");

@@ -145,7 +145,7 @@ public class CustomerInfoRetriever : ICustomerInfoRetriever
                 IsBlocked = fraudReport.HasRed,
                 NotEnoughCashback = !(await _mediator.Send(new GetCustomerMinimumCashback.Query(publisherId, customerId, null), ct)).IsSatisfied(),
                 MinimalPayrollAmount = settings.MinimalPayrollAmount ?? 0,
-                InsufficientBalance = !balance.CurrentRewardAmount.Any(x => x.Value >= settings.MinimalPayrollAmount),
+                InsufficientBalance = !balance.CurrentRewardAmount.Any(x => x.Value >= (settings.MinimalPayrollAmount ?? 0)),
                 MinimalCashbackAmount = await _customerFraudInfoRetriever.GetMinimalCashbackAmount(publisherId, customerId),
                 MinimalCashbackCurrency = settings.MinimumCashbackCurrency
             },

@@ -133,7 +133,7 @@ public class CampaignPermissionFilter : ICampaignPermissionFilter
             }, ct))?.Items.ToList()
             : null;
 
-        var customerCampaignsDictionary = customerCampaigns?.ToDictionary(x => x.CampaignCode, x => x)
+        var customerCampaignsDictionary = customerCampaigns?.GroupBy(x => x.CampaignCode).ToDictionary(g => g.Key, g => g.MaxBy(x => x.StartedAt)!)
                                           ?? new Dictionary<string, CustomerCampaign>();
         var filteredCampaigns = new List<Campaign>();
 

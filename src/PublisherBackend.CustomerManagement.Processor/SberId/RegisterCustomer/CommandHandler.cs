@@ -56,7 +56,8 @@ namespace PublisherBackend.CustomerManagement.SberId.RegisterCustomer
                 {
                     ChainPolicy = chainPolicy
                 };
-                return validationChain.Build(serverCert);
+                return (errors & ~System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) == System.Net.Security.SslPolicyErrors.None
+                    && validationChain.Build(serverCert);
             };
 
             using var httpClient = new HttpClient(httpClientHandler);

@@ -78,7 +78,7 @@ public sealed class QueryHandler
             var visibleToAnonymous = node.Def.Value<bool?>("isVisibleToAnonymous");
 
             if (node.Children is not null)
-                node.Children = FilterByAnonymity(node.Children, isAuthenticated, visibleToAnonymous).ToImmutableArray();
+                node.Children = FilterByAnonymity(node.Children, isAuthenticated, visibleToAnonymous ?? upperLevelVisibility).ToImmutableArray();
 
             if (isAuthenticated)
             {

@@ -18,6 +18,7 @@ public class FeedbackRequestAttachmentValidator : AbstractValidator<FeedbackRequ
     public FeedbackRequestAttachmentValidator()
     {
         RuleFor(o => o.Data)
+            .Cascade(CascadeMode.Stop)
             .NotNull()
             .Must(o => o.Length <= MaxFileSize)
             .WithName(o => o.Name)

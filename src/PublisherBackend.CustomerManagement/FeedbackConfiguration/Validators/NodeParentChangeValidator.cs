@@ -13,10 +13,13 @@ public sealed class NodeParentChangeValidator
             return;
         }
 
-        var firstOrDefault = node.Children.FirstOrDefault(c => c.Id == updatedParentId);
+        var firstOrDefault = node.Id == updatedParentId ? node : Descendants(node).FirstOrDefault(c => c.Id == updatedParentId);
         if (firstOrDefault != null)
         {
             throw new ValidationException(new[] { new ValidationFailure("@", "Child element cannot be parent") });
         }
     }
+
+    private static IEnumerable<CustomerFeedbackNode> Descendants(CustomerFeedbackNode node) =>
+        node.Children?.SelectMany(c => Descendants(c).Prepend(c)) ?? [];
 }

@@ -53,6 +53,8 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
             .NotDeleted()
             .Where(x => x.PublisherId == publisherId)
             .Where(o => customerIds.Contains(o.CustomerId))
+            .OrderByDescending(o => o.CustomerBalances.Where(b => b.Currency == "TALLEZOMAG").Sum(b => b.Value))
+            .ThenBy(o => o.CustomerId)
             .ToPageableReadOnlyCollectionAsync(request);
 
         var balances = await _dbContext.CustomerBalances

@@ -113,6 +113,8 @@ public sealed class CustomerManager : ICustomerManager
             Email = customer.Email,
             FirstName = customer.FirstName,
             LastName = customer.LastName,
+            PhoneCode = customer.PhoneCode,
+            PhoneNumber = customer.PhoneNumber,
             AdditionalInformation = customer.AdditionalInformation
         };
 }

@@ -17,7 +17,7 @@ public sealed record Command(Guid Id, Command.NodeChanges Changes) : IRequest<Gu
         JObject? DestinationDef,
         bool IsActive);
 
-    /// <summary>Checks the changes against the stored node (loaded with its children).</summary>
+    /// <summary>Checks the changes against the stored node (loaded with its descendants).</summary>
     public sealed class Validator : AbstractValidator<Command>
     {
         public Validator(CustomerFeedbackNode node)

@@ -26,7 +26,12 @@ public sealed class CommandHandler : IRequestHandler<Command, Guid>
         Core.Extensions.Check.NotNull(request.Changes, nameof(request.Changes));
 
         var node = await _dbContext.CustomerFeedbackNodes
-            .Include(cfn => cfn.Children)
+            .Include(cfn => cfn.Children)!
+            .ThenInclude(cfn => cfn.Children)!
+            .ThenInclude(cfn => cfn.Children)!
+            .ThenInclude(cfn => cfn.Children)!
+            .ThenInclude(cfn => cfn.Children)!
+            .ThenInclude(cfn => cfn.Children)
             .Where(x => x.Id == request.Id)
             .FirstOrDefaultAsync(cancellationToken);
 

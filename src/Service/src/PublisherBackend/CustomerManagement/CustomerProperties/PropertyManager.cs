@@ -32,12 +32,15 @@ public class PropertyManager : IPropertyManager
         await _platformRetriever.CreateOrUpdate(publisherId, request.CustomerId, request.Key);
         var id = _idProvider.Get(publisherId, request.CustomerId, request.Key);
         
-        var exists = await _dbContext
+        var existing = await _dbContext
             .CustomersProperties
-            .AnyAsync(x => x.Id == id && x.PublisherId == publisherId, ct);
+            .FirstOrDefaultAsync(x => x.Id == id && x.PublisherId == publisherId, ct);
 
-        if (exists)
+        if (existing != null)
         {
+            existing.Value = request.Value;
+            existing.UpdatedAt = DateTime.UtcNow;
+            await _dbContext.SaveChangesAsync(ct);
             return;
         }
 

@@ -88,7 +88,8 @@ public class CommandHandler : AsyncRequestHandler<Command>
         {
             var message = new StringContent(JsonConvert.SerializeObject(@event), Encoding.UTF8, "application/json");
             var client = await _httpClientFactory.CreateEventHttpClient(_configHub, balance.PublisherId);
-            var response = await client.PostAsync("/v4/events", message, CancellationToken.None);
+            using var response = await client.PostAsync("/v4/events", message, CancellationToken.None);
+            response.EnsureSuccessStatusCode();
         }
         catch (Exception ex)
         {

@@ -45,6 +45,10 @@ public class QueryHandler : IRequestHandler<Contracts.Balance.GetPage.Query, Pag
                     _ => throw new ArgumentException()
                 };
         }
+        else
+        {
+            query = query.OrderBy(x => x.CustomerId).ThenBy(x => x.Currency);
+        }
 
         var totalCount = await query.CountAsync(cancellationToken);
 

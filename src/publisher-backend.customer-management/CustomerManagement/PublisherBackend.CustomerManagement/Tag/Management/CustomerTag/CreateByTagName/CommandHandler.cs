@@ -38,14 +38,14 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                 .WithMessage("missing")
                 .MustAsync(async (request, names, ct) =>
                 {
-                    var normalizedNames = names.Select(x => x.ToLowerInvariant()).ToImmutableList();
+                    var normalizedNames = names.Select(x => x.ToLowerInvariant()).Distinct().ToImmutableList();
                     var count = await dbContext.Tags.AsNoTracking()
                         .NotDeleted()
                         .CountAsync(
                             x => x.PublisherId == request.PublisherId && normalizedNames.Contains(x.Name),
                             ct);
 
-                    return count ==  names.Count;
+                    return count == normalizedNames.Count;
                 })
                 .WithMessage("notFound");
         }
