@@ -52,7 +52,7 @@ public class QueryHandler : IRequestHandler<Contracts.Balance.GetPage.Query, Pag
 
         var totalCount = await query.CountAsync(cancellationToken);
 
-        var (page, pageCount) = ((IPageableRequest)request).GetNormalizedValues();
+        var (page, pageCount) = request.GetNormalizedValues();
 
         query = query
             .Skip((int)(page * pageCount))

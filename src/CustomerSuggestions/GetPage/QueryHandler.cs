@@ -32,7 +32,7 @@ public class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollection<Id
 
         var totalCount = await query.CountAsync(cancellationToken);
 
-        var (normalPageNumber, normalPageSize) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (normalPageNumber, normalPageSize) = request.GetNormalizedValues();
 
         var result = await query
             .OrderBy(x => x.CustomerId)

@@ -28,7 +28,7 @@ public sealed class QueryHandler(PublisherBackendDbContext dbContext) : MediatR.
         query = query.OrderBy(x => x.CreatedAt);
         var totalCount = await query.CountAsync(cancellationToken);
 
-        var (page, pageSize) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageSize) = request.GetNormalizedValues();
 
         query = query
             .Skip((int)(page * pageSize))

@@ -23,7 +23,7 @@ public sealed class QueryHandler(
 
         var totalCount = await query.CountAsync(cancellationToken);
 
-        var (page, pageSize) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageSize) = request.GetNormalizedValues();
 
         var result = await query
             .OrderBy(x => x.Name)
