@@ -13,23 +13,23 @@ namespace PublisherBackend.CustomerManagement.CustomerProperties;
 public class PropertyManager : IPropertyManager
 {
     private readonly PublisherBackendDbContext _dbContext;
-    private readonly IPlatformCustomerPropertiesSender _platformRetriever;
+    private readonly IPlatformCustomerPropertiesSender _platformPropertiesSender;
     private readonly ICustomerPropertyIdProvider _idProvider;
 
     // ReSharper disable once ConvertToPrimaryConstructor
     public PropertyManager(
         PublisherBackendDbContext dbContext,
-        IPlatformCustomerPropertiesSender platformRetriever,
+        IPlatformCustomerPropertiesSender platformPropertiesSender,
         ICustomerPropertyIdProvider idProvider)
     {
         _dbContext = dbContext;
-        _platformRetriever = platformRetriever;
+        _platformPropertiesSender = platformPropertiesSender;
         _idProvider = idProvider;
     }
     
     public async Task CreateOrUpdate(CreateRequest request, Guid publisherId, CancellationToken ct = default)
     {
-        await _platformRetriever.CreateOrUpdate(publisherId, request.CustomerId, request.Key);
+        await _platformPropertiesSender.CreateOrUpdate(publisherId, request.CustomerId, request.Key);
         var id = _idProvider.Get(publisherId, request.CustomerId, request.Key);
         
         var existing = await _dbContext

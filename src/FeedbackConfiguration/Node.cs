@@ -16,7 +16,7 @@ public sealed record Node(
     bool IsActive,
     IReadOnlyCollection<Node>? Children)
 {
-    public static Node FromStrorageEntity(CustomerFeedbackNode entity) => new(
+    public static Node FromStorageEntity(CustomerFeedbackNode entity) => new(
         entity.Id,
         entity.ParentId is { } parentId ? new IdNameDto { Id = parentId, Name = entity.Parent?.GetNodeTitle() } : null,
         entity.Type,
@@ -25,5 +25,5 @@ public sealed record Node(
         entity.DestinationType,
         entity.DestinationDef,
         entity.IsActive,
-        entity.Children?.OrderBy(c => c.SortOrder).Select(FromStrorageEntity).ToArray());
+        entity.Children?.OrderBy(c => c.SortOrder).Select(FromStorageEntity).ToArray());
 }

@@ -46,7 +46,7 @@ public sealed class QueryHandler :
 			.ToDictionary(o => o.Key,
 				o => o.Sum(t => t.Amount));
 
-		var tbaBalance = trackBalance
+		var trackAndAccrualBalance = trackBalance
 			.FullOuterJoin(accrualBalance,
 				a => a.Key,
 				b => b.Key,
@@ -75,15 +75,15 @@ public sealed class QueryHandler :
 			.ToDictionary(x => x.Key,
 				x => x.Sum(y => y.Price));
 
-		var balance = tbaBalance
+		var balance = trackAndAccrualBalance
 			.LeftOuterJoin(payrollBalance,
 				outer => outer.Key,
 				inner => inner.Key,
-				(inner, outer) => new KeyValuePair<string, long>(inner.Key, inner.Value - outer.Value))
+				(balance, payroll) => new KeyValuePair<string, long>(balance.Key, balance.Value - payroll.Value))
 			.LeftOuterJoin(shopOrderBalance,
 				outer => outer.Key,
 				inner => inner.Key,
-				(inner, outer) => new KeyValuePair<string, long>(inner.Key, inner.Value - outer.Value));
+				(balance, shopOrder) => new KeyValuePair<string, long>(balance.Key, balance.Value - shopOrder.Value));
 
 		var balanceDictionary = balance.ToDictionary(kv => kv.Key, kv => kv.Value);
 

@@ -59,12 +59,12 @@ public sealed class QueryHandler : IRequestHandler<Query, SubmissionContent>
             .Where(x => x.Node.Type == CustomerFeedbackNodeType.ReceiptsInput || x.Node.Type == CustomerFeedbackNodeType.ReceiptsInputNotRequired)
             .ToImmutableArray();
 
-        foreach (var textInputValue in receiptInputValues)
+        foreach (var receiptInputValue in receiptInputValues)
         {
-            var nodeTitle = textInputValue.Node.Def.Value<string>("title");
+            var nodeTitle = receiptInputValue.Node.Def.Value<string>("title");
             contentBuilder.Append("<h4>").Append(nodeTitle).Append("</h4>");
             contentBuilder.Append("<ol>");
-            foreach (var value in textInputValue.Values)
+            foreach (var value in receiptInputValue.Values)
             {
                 var withPositions = JsonConvert.DeserializeObject<ReceiptIdWithPositions>((string)value) ??
                                     new ReceiptIdWithPositions(Guid.Empty, Array.Empty<int>());

@@ -20,7 +20,7 @@ public sealed class QueryHandler
         Query request,
         CancellationToken cancellationToken)
     {
-        var stringValue = await _dbContext
+        var fraudReport = await _dbContext
             .FraudReports
             .AsQueryable()
             .AsNoTracking()
@@ -28,7 +28,7 @@ public sealed class QueryHandler
             .Where(fr => fr.Type == Core.Antifraud.FraudIndicatorType.Customer && fr.Value == request.CustomerId && fr.PublisherId == request.PublisherId)
             .FirstOrDefaultAsync(cancellationToken);
         
-        return new(stringValue?.Level, stringValue?.Description);
+        return new(fraudReport?.Level, fraudReport?.Description);
     }
     
     public class ResultElement

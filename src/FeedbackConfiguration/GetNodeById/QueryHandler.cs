@@ -29,6 +29,6 @@ public sealed class QueryHandler : IRequestHandler<Query, Node>
 
         if (result == null) throw new NotFoundException();
 
-        return Node.FromStrorageEntity(result);
+        return Node.FromStorageEntity(result);
     }
 }

@@ -32,7 +32,7 @@ public sealed class QueryHandler : IRequestHandler<Query, PageableReadOnlyCollec
         return new PageableReadOnlyCollection<Node>
         {
             TotalCount = (uint)await query.CountAsync(cancellationToken),
-            Items = nodes.SortRecursive().Select(Node.FromStrorageEntity).ToImmutableArray()
+            Items = nodes.SortRecursive().Select(Node.FromStorageEntity).ToImmutableArray()
         };
     }
 }

@@ -13,8 +13,8 @@ public sealed class NodeParentChangeValidator
             return;
         }
 
-        var firstOrDefault = node.Id == updatedParentId ? node : Descendants(node).FirstOrDefault(c => c.Id == updatedParentId);
-        if (firstOrDefault != null)
+        var newParentInSubtree = node.Id == updatedParentId ? node : Descendants(node).FirstOrDefault(c => c.Id == updatedParentId);
+        if (newParentInSubtree != null)
         {
             throw new ValidationException(new[] { new ValidationFailure("@", "Child element cannot be parent") });
         }

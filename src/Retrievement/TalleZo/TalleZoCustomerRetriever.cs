@@ -183,7 +183,7 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
         var externalIdsWithoutAnotherIdStat =
             new HashSet<string>();
 
-        var platformAssignedPublisherIdToExternalIex =
+        var customerIdByPublisherAndExternalId =
             new Dictionary<(Guid, string), string>();
 
         foreach (var group in groups)
@@ -192,8 +192,8 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
             {
                 if (!firstCustomerByExternal.TryGetValue(
                         (externalId.ExternalPlatformId, externalId.ExternalId),
-                        out var stCus)
-                    || stCus == group.Key)
+                        out var firstCustomerId)
+                    || firstCustomerId == group.Key)
                 {
                     externalIdsWithoutAnotherIdStat.Add(externalId.ExternalId);
 
@@ -203,7 +203,7 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
 
                     if (platformAssignedPublisherId != null)
                     {
-                        platformAssignedPublisherIdToExternalIex.Add(
+                        customerIdByPublisherAndExternalId.Add(
                             (platformAssignedPublisherId.Value,
                                 externalId.ExternalId),
                             group.Key);
@@ -243,7 +243,7 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
 
         foreach (var trackSumItem in trackBalances)
         {
-            if (platformAssignedPublisherIdToExternalIex.TryGetValue(
+            if (customerIdByPublisherAndExternalId.TryGetValue(
                     (trackSumItem.PublisherId, trackSumItem.CustomerId),
                     out var customerIdFromGroup))
             {

@@ -34,9 +34,9 @@ public sealed class CommandHandler(PublisherBackendDbContext dbContext) : AsyncR
             customerTag.DeletedBy = request.DeletedBy;
         }
         
-        foreach (var customerTag in tag.CampaignCustomerTags)
+        foreach (var campaignCustomerTag in tag.CampaignCustomerTags)
         {
-            customerTag.DeletedAt = utcNow;
+            campaignCustomerTag.DeletedAt = utcNow;
         }
 
         await dbContext.SaveChangesAsync(cancellationToken);
