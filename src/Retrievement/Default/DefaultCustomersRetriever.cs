@@ -106,7 +106,6 @@ public class DefaultCustomersRetriever : IDefaultCustomersRetriever
         var customersStatistic = await _dbContext.CustomersStatistic
             .Where(x => publisherId == x.PublisherId)
             .Where(x => customerIds.Contains(x.CustomerId))
-            .Select(o => o)
             .ToDictionaryAsync(o => o.CustomerId);
 
         var customersTags = await _dbContext.CustomerTags

@@ -74,7 +74,7 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
             Id = o.CustomerId,
             LastScannedAt = scans.ContainsKey(o.CustomerId)
                 ? scans[o.CustomerId]
-                : null as DateTime?,
+                : null,
             CreatedAt = o.CreatedAt,
             Balance = balances.Where(x => x.CustomerId == o.CustomerId)
                 .ToDictionary(x => x.Currency, x => x.Value),

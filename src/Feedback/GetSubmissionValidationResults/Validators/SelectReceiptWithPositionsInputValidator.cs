@@ -13,7 +13,7 @@ public sealed class SelectReceiptWithPositionsInputValidator : AbstractValidator
             RuleFor(x => x.Values)
                 .Must((_, values) =>
                 {
-                    foreach (string v in values.Cast<string>())
+                    foreach (var v in values.Cast<string>())
                     {
                         try
                         {
