@@ -230,11 +230,9 @@ public class BalanceOperationsRetriever : IBalanceOperationsRetriever
             });
         }
 
-        var collection = new PageableReadOnlyCollection<BalanceOperation>(
+        return new PageableReadOnlyCollection<BalanceOperation>(
             trackReceiptsPage.TotalCount + trackReceiptItemsPage.TotalCount + accruals.TotalCount + payrolls.TotalCount,
             items.OrderByDescending(o => o.CreatedAt));
-
-        return collection;
     }
 
     private static BalanceOperationStatus? CalculatePayrollStatus(DbPayroll dbPayroll)

@@ -127,7 +127,7 @@ public class CustomerInfoRetriever : ICustomerInfoRetriever
                 isEmailVerified = customerModel.IsEmailVerified;
         }
 
-        var result = new CustomerInfo
+        return new CustomerInfo
         {
             CustomerId = customerId,
             BrandlinkId = customerModel.BrandlinkId,
@@ -160,8 +160,6 @@ public class CustomerInfoRetriever : ICustomerInfoRetriever
             CustomerCommunications = comms.Items.ToList(),
             Tags = await _mediator.Send(new GetAllQuery(publisherId, customerId))
         };
-
-        return result;
     }
     
     public async Task<CustomerBalance> GetBalanceAsync(

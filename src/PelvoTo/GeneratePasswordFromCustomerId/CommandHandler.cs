@@ -54,7 +54,6 @@ public class CommandHandler: IRequestHandler<Contracts.Command, Contracts.Result
             iterationStep++;
         }
         
-        var updated = new PublisherBackend.CustomerManagement.Contracts.PelvoTo.GeneratePasswordFromCustomerId.ResultElement(string.Join("", result));
-        return Task.FromResult(updated);
+        return Task.FromResult(new Contracts.ResultElement(string.Join("", result)));
     }
 }

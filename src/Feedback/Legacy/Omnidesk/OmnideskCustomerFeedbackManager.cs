@@ -61,8 +61,7 @@ public class OmnideskCustomerFeedbackManager(
         {
             foreach (var attachment in attachments)
             {
-                var guid = Guid.NewGuid();
-                var attachmentUri = await assetManager.SavePublic(guid.ToString(), attachment.Data, attachment.MimeType);
+                var attachmentUri = await assetManager.SavePublic(Guid.NewGuid().ToString(), attachment.Data, attachment.MimeType);
                 uploadedAttachments.Add(attachmentUri.ToString());
             }
         }

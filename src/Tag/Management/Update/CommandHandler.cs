@@ -21,11 +21,10 @@ public sealed class CommandHandler(PublisherBackendDbContext dbContext)
     {
         new Validator().ValidateAndThrow(request);
 
-        var tag = await _dbContext.Tags
+        var entity = await _dbContext.Tags
             .NotDeleted()
-            .FirstOrDefaultAsync(x => x.Id == request.Id && x.PublisherId == request.PublisherId, cancellationToken);
-
-        var entity = tag ?? throw new NotFoundException();
+            .FirstOrDefaultAsync(x => x.Id == request.Id && x.PublisherId == request.PublisherId, cancellationToken)
+            ?? throw new NotFoundException();
         entity.Description = request.Description?.Trim();
         entity.UpdatedAt = DateTime.UtcNow;
         entity.UpdatedBy = request.UpdatedBy;
