@@ -116,6 +116,6 @@ public sealed class QueryHandler : IRequestHandler<Query, SubmissionContent>
         var email = textInputValues.FirstOrDefault(n => n.Node.Type == CustomerFeedbackNodeType.InputEmail)
             ?.Values.Select(v => (string)v)
             .First();
-        return new SubmissionContent(formTitle, contentBuilder.ToString(), ImmutableArray.ToImmutableArray(attachments), mainTitle, email);
+        return new SubmissionContent(formTitle, contentBuilder.ToString(), attachments.ToImmutableArray(), mainTitle, email);
     }
 }

@@ -100,7 +100,7 @@ public sealed class QueryHandler
                 ? new PublisherBackend.Platform.Contracts.Retailer.IdNameDto
                 {
                     Id = node.Parent.Id,
-                    Name = CustomerFeedbackNodeExtentions.GetNodeTitle(node.Parent)
+                    Name = node.Parent.GetNodeTitle()
                 }
                 : null,
             node.Type,

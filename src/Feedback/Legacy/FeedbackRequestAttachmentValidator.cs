@@ -5,7 +5,7 @@ namespace PublisherBackend.CustomerManagement.Feedback.Legacy;
 
 public class FeedbackRequestAttachmentValidator : AbstractValidator<FeedbackRequestAttachment>
 {
-    private const int MaxFileSize = 7340032;
+    private const int MaxFileSize = 7 * 1024 * 1024;
 
     private static readonly string[] AllowedMimeTypes =
         {

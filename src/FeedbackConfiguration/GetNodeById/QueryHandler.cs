@@ -24,7 +24,6 @@ public sealed class QueryHandler : IRequestHandler<Query, Node>
             .ThenInclude(c => c.Children).ThenInclude(c => c.Children)
             .ThenInclude(c => c.Children).ThenInclude(c => c.Children)
             .OrderBy(cfn => cfn.SortOrder)
-            .OrderBy(cfn => cfn.SortOrder)
             .SingleOrDefaultAsync();
 
         if (result == null) throw new NotFoundException();

@@ -40,7 +40,7 @@ namespace PublisherBackend.CustomerManagement.SberId.RegisterCustomer
 
         public async Task<ResultElement> Handle(Command request, CancellationToken ct)
         {
-            var sberIdSettings = await _configHubClient.GetValue<SberIdSettings>("sberIdSettings", request.PublisherId, false);
+            var sberIdSettings = await _configHubClient.GetValue<SberIdSettings>(SberIdSettings.ConfigPath, request.PublisherId, false);
             var cert = new X509Certificate2(_configuration.GetValue<string>("sberIdCertificatePath"), sberIdSettings.CertificatePassword);
             var chainPolicy = new X509ChainPolicy
             {
