@@ -167,12 +167,12 @@ public class TalleZoCustomerRetriever : ITalleZoCustomerRetriever
                 .ToDictionary(o => o.Currency, o => o.Value);
         }
 
-        var customersStat = await _dbContext.CustomerExternalIds
+        var firstRegisteredExternalIds = await _dbContext.CustomerExternalIds
             .GetFirstRegisteredCustomerIdsForExternalDuplicates()
             .ToListAsync();
 
-        var firstCustomerByExternal = customersStat.Any()
-            ? customersStat
+        var firstCustomerByExternal = firstRegisteredExternalIds.Any()
+            ? firstRegisteredExternalIds
                 .Where(x => x.PublisherId == currentPublisherId)
                 .ToDictionary(o =>
                         (o.ExternalPlatformId, o.ExternalId),
